@@ -1,0 +1,76 @@
+using System.Data.Entity;
+using System.Data.Entity.Infrastructure;
+using System.Data.Entity.SqlServer;
+using System.Data.SqlClient;
+
+namespace CSBeHereEFModel
+{
+    /// <summary>
+    /// The connection string named CsbehereDbContext; without one EF's default SQL Server
+    /// connection is used.
+    /// </summary>
+    public partial class CsbehereDbContext : DbContext
+    {
+        static CsbehereDbContext()
+        {
+            Database.SetInitializer(new CsbehereDbInitializer());
+        }
+
+        public DbSet<activity> activities { get; set; }
+        public DbSet<advancedschedule> advancedschedules { get; set; }
+        public DbSet<area> areas { get; set; }
+        public DbSet<authentication> authentications { get; set; }
+        public DbSet<controllerdoorstate> controllerdoorstates { get; set; }
+        public DbSet<controllerlog> controllerlogs { get; set; }
+        public DbSet<controller> controllers { get; set; }
+        public DbSet<controllerwakeup> controllerwakeups { get; set; }
+        public DbSet<csbehereglobal> csbehereglobals { get; set; }
+        public DbSet<dooropening> dooropenings { get; set; }
+        public DbSet<executioninfo> executioninfoes { get; set; }
+        public DbSet<globalemail> globalemails { get; set; }
+        public DbSet<holiday> holidays { get; set; }
+        public DbSet<personduty> personduties { get; set; }
+        public DbSet<person> persons { get; set; }
+        public DbSet<relocationrule> relocationrules { get; set; }
+        public DbSet<role> roles { get; set; }
+        public DbSet<scheduledjob> scheduledjobs { get; set; }
+        public DbSet<signal> signals { get; set; }
+        public DbSet<smtpsetting> smtpsettings { get; set; }
+        public DbSet<teamalias> teamaliases { get; set; }
+        public DbSet<team> teams { get; set; }
+        public DbSet<vacation> vacations { get; set; }
+        public DbSet<weekschedule> weekschedules { get; set; }
+        public DbSet<worktimechange> worktimechanges { get; set; }
+        public DbSet<worktimerounding> worktimeroundings { get; set; }
+        public DbSet<zone> zones { get; set; }
+
+        protected override void OnModelCreating(DbModelBuilder modelBuilder)
+        {
+            modelBuilder.Entity<zone>().HasMany(z => z.areas).WithMany();
+            modelBuilder.Entity<person>().HasMany(p => p.roles).WithMany();
+        }
+    }
+
+    public class CsbehereDbConfiguration : DbConfiguration
+    {
+        public CsbehereDbConfiguration()
+        {
+            SetProviderFactory(SqlProviderServices.ProviderInvariantName, SqlClientFactory.Instance);
+            SetProviderServices(SqlProviderServices.ProviderInvariantName, SqlProviderServices.Instance);
+            SetDefaultConnectionFactory(new SqlConnectionFactory());
+        }
+    }
+
+    /// <summary>
+    /// Creates the schema of a missing database with its one csbehereglobal row.
+    /// </summary>
+    public class CsbehereDbInitializer : CreateDatabaseIfNotExists<CsbehereDbContext>
+    {
+        protected override void Seed(CsbehereDbContext context)
+        {
+            // 22 is the first schema version with backupspath, which DBUtils reads from then on.
+            context.csbehereglobals.Add(new csbehereglobal { dbversion = 22, backupspath = string.Empty });
+            context.SaveChanges();
+        }
+    }
+}

@@ -1,0 +1,326 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations;
+using System.ComponentModel.DataAnnotations.Schema;
+
+namespace CSBeHereEFModel
+{
+    public partial class activity
+    {
+        public int activityid { get; set; }
+        public string name { get; set; }
+        public bool passpresence { get; set; }
+        public PresenceMode presencemode { get; set; }
+        public bool countonlyinfixedschedule { get; set; }
+    }
+
+    public partial class advancedschedule
+    {
+        public int advancedscheduleid { get; set; }
+    }
+
+    public partial class area
+    {
+        public int areaid { get; set; }
+        public string name { get; set; }
+        /// <summary>
+        /// The activity of a stay in this area when the pass names none; null outside.
+        /// </summary>
+        public int? activityid { get; set; }
+        public virtual activity activity { get; set; }
+    }
+
+    /// <summary>
+    /// A reader of a controller; a pass at it enters its area.
+    /// </summary>
+    public partial class authentdevice
+    {
+        public int authentdeviceid { get; set; }
+        public string name { get; set; }
+        public byte[] keybinarydata1 { get; set; }
+        public int controllerid { get; set; }
+        public int? areaid { get; set; }
+        public virtual area area { get; set; }
+    }
+
+    public partial class authentication
+    {
+        public int authenticationid { get; set; }
+        public int? personid { get; set; }
+        public virtual person person { get; set; }
+        public int? authentdeviceid { get; set; }
+        public virtual authentdevice authentdevice { get; set; }
+        public bool accepted { get; set; }
+        public DateTime requesttime { get; set; }
+        public DateTime dbwritetime { get; set; }
+        public int? toareaid { get; set; }
+        public int? persondutyid { get; set; }
+        public int? activityid { get; set; }
+        public string note { get; set; }
+        public int authtype { get; set; }
+        public int? createdwtcid { get; set; }
+        [ForeignKey(nameof(createdwtcid))]
+        public virtual worktimechange createdwtc { get; set; }
+    }
+
+    public partial class controllerdoorstate
+    {
+        public int controllerdoorstateid { get; set; }
+        public int controllerid { get; set; }
+        public DateTime hwwritetime { get; set; }
+        public DoorState doorstate { get; set; }
+    }
+
+    public partial class controllerlog
+    {
+        public int controllerlogid { get; set; }
+        public int controllerid { get; set; }
+        public DateTime occuredat { get; set; }
+    }
+
+    public partial class controllerwakeup
+    {
+        public int controllerwakeupid { get; set; }
+        public int? controllerid { get; set; }
+        public DateTime dt { get; set; }
+    }
+
+    public partial class csbehereglobal
+    {
+        public int csbehereglobalid { get; set; }
+        public int dbversion { get; set; }
+        public int? cid { get; set; }
+        public int? lid { get; set; }
+        public ActivityLengthMode activitylengthmode { get; set; }
+        public string backupspath { get; set; }
+    }
+
+    public partial class dooropening
+    {
+        public int dooropeningid { get; set; }
+        public int? personid { get; set; }
+        public virtual person person { get; set; }
+        public int? authentdeviceid { get; set; }
+        public virtual authentdevice authentdevice { get; set; }
+        public int controllerid { get; set; }
+        public virtual controller controller { get; set; }
+        public bool accepted { get; set; }
+        public DateTime requesttime { get; set; }
+    }
+
+    /// <summary>
+    /// One run of a scheduled job.
+    /// </summary>
+    public partial class executioninfo
+    {
+        public int executioninfoid { get; set; }
+        public int scheduledjobid { get; set; }
+        public int? triggerno { get; set; }
+        public DateTime? scheduled { get; set; }
+        public DateTime start { get; set; }
+        public DateTime finish { get; set; }
+        public bool success { get; set; }
+        public string result { get; set; }
+        public int? exceptionlogid { get; set; }
+    }
+
+    public partial class globalemail
+    {
+        public int globalemailid { get; set; }
+        public string email { get; set; }
+        public bool? notifyfailedjobs { get; set; }
+    }
+
+    public partial class holiday
+    {
+        public int holidayid { get; set; }
+        public DateTime dt { get; set; }
+        public DateTime datetimefrom { get; set; }
+        public DateTime datetimeto { get; set; }
+    }
+
+    public partial class person
+    {
+        public int personid { get; set; }
+        public string firstname { get; set; }
+        public string lastname { get; set; }
+        public string personalnr { get; set; }
+        public bool caneditownpresence { get; set; }
+        public int teamid { get; set; }
+        public virtual team team { get; set; }
+        /// <summary>
+        /// The person's own rounding; null takes the team's.
+        /// </summary>
+        public int? worktimeroundingid { get; set; }
+        public virtual worktimerounding worktimerounding { get; set; }
+        public virtual ICollection<personduty> personduties { get; set; } = new HashSet<personduty>();
+        public virtual ICollection<personmail> personmails { get; set; } = new HashSet<personmail>();
+        public virtual ICollection<role> roles { get; set; } = new HashSet<role>();
+
+        [NotMapped]
+        public string firstnamelastname => firstname + " " + lastname;
+        [NotMapped]
+        public string lastnamefirstname => lastname + " " + firstname;
+        /// <summary>
+        /// The rounding loaded with the person or the team, never null: every team has one.
+        /// </summary>
+        [NotMapped]
+        public worktimerounding effworktimerounding => worktimerounding ?? team.worktimerounding;
+    }
+
+    /// <summary>
+    /// A work contract of a person; a null todate is open-ended.
+    /// </summary>
+    public partial class personduty
+    {
+        public int persondutyid { get; set; }
+        public int personid { get; set; }
+        public virtual person person { get; set; }
+        public string name { get; set; }
+        public DateTime fromdate { get; set; }
+        public DateTime? todate { get; set; }
+        public ReportingType reportingtype { get; set; }
+        public decimal? dayhours { get; set; }
+        /// <summary>
+        /// Hours of counted presence in a day that earn a meal ticket.
+        /// </summary>
+        public decimal? mealticketafterhours { get; set; }
+        public virtual ICollection<persondutymonthworksum> persondutymonthworksums { get; set; } = new HashSet<persondutymonthworksum>();
+        public virtual ICollection<personduty_activityxform> personduty_activityxforms { get; set; } = new HashSet<personduty_activityxform>();
+    }
+
+    /// <summary>
+    /// Within the week schedule's shifts, fromactivity becomes toactivity.
+    /// </summary>
+    public partial class personduty_activityxform
+    {
+        [Key]
+        public int pdactxformid { get; set; }
+        public int persondutyid { get; set; }
+        public int? weekscheduleid { get; set; }
+        public virtual activity fromactivity { get; set; }
+        public virtual activity toactivity { get; set; }
+    }
+
+    /// <summary>
+    /// The overtime balance of a duty's month (month = its first day), in minutes.
+    /// </summary>
+    public partial class persondutymonthworksum
+    {
+        public int persondutymonthworksumid { get; set; }
+        public int persondutyid { get; set; }
+        public DateTime month { get; set; }
+        public int? monthstartminutes { get; set; }
+        public int? monthendminutes { get; set; }
+    }
+
+    public partial class personmail
+    {
+        public int personmailid { get; set; }
+        public int personid { get; set; }
+        public string mail { get; set; }
+        /// <summary>
+        /// The address receives the work report.
+        /// </summary>
+        public bool vykazprace { get; set; }
+    }
+
+    /// <summary>
+    /// An authorization: who authorized, and when.
+    /// </summary>
+    public partial class presauth
+    {
+        public int presauthid { get; set; }
+        public int personid { get; set; }
+        public virtual person person { get; set; }
+        public DateTime authorizedat { get; set; }
+    }
+
+    public partial class role
+    {
+        public int roleid { get; set; }
+        public string name { get; set; }
+    }
+
+    /// <summary>
+    /// Whether the role's members may open the controller's door.
+    /// </summary>
+    public partial class rolecontroller
+    {
+        public int rolecontrollerid { get; set; }
+        public int roleid { get; set; }
+        public virtual role role { get; set; }
+        public int controllerid { get; set; }
+        public virtual controller controller { get; set; }
+        public bool canOpenDoor { get; set; }
+    }
+
+    public partial class scheduledjob
+    {
+        public int scheduledjobid { get; set; }
+        public string friendlyname { get; set; }
+        public bool notifyiffailed { get; set; }
+    }
+
+    public partial class signal
+    {
+        public int signalid { get; set; }
+        public DateTime signaltime { get; set; }
+        public int? personid { get; set; }
+        public virtual person person { get; set; }
+        public int authentdeviceid { get; set; }
+        public virtual authentdevice authentdevice { get; set; }
+    }
+
+    public partial class smtpsetting
+    {
+        public int smtpsettingid { get; set; }
+        public string host { get; set; }
+        public int port { get; set; }
+        public string username { get; set; }
+        /// <summary>
+        /// UTF-16 text.
+        /// </summary>
+        public byte[] password { get; set; }
+        public bool usessl { get; set; }
+        public string senderemail { get; set; }
+        public string sendername { get; set; }
+    }
+
+    public partial class team
+    {
+        public int teamid { get; set; }
+        public string name { get; set; }
+        public int worktimeroundingid { get; set; }
+        public virtual worktimerounding worktimerounding { get; set; }
+    }
+
+    /// <summary>
+    /// An external team name (of an import) mapped to a team.
+    /// </summary>
+    public partial class teamalias
+    {
+        public int teamaliasid { get; set; }
+        public string teamalias1 { get; set; }
+        public int teamid { get; set; }
+        public virtual team team { get; set; }
+    }
+
+    /// <summary>
+    /// A leave or absence block; presauthid null = not authorized yet.
+    /// </summary>
+    public partial class vacation
+    {
+        public int vacationid { get; set; }
+        public int persondutyid { get; set; }
+        public virtual personduty personduty { get; set; }
+        public int? presauthid { get; set; }
+        public virtual presauth presauth { get; set; }
+    }
+
+    public partial class weekschedule
+    {
+        public int weekscheduleid { get; set; }
+        public string name { get; set; }
+    }
+}

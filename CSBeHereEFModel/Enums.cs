@@ -1,0 +1,76 @@
+namespace CSBeHereEFModel
+{
+    /// <summary>
+    /// How activity lengths are shown in the reports; the Czech names are the same values.
+    /// </summary>
+    public enum ActivityLengthMode
+    {
+        Days,
+        Hours,
+        Show_Both,
+        Dny = Days,
+        Hodiny = Hours,
+        DnyAHodiny = Show_Both
+    }
+
+    /// <summary>
+    /// When a rounding's activity transformation applies. Horecaline is the older name of
+    /// WorkSchedule.
+    /// </summary>
+    public enum ActivityXFormCondition
+    {
+        NONE,
+        OverMidnight,
+        WorkSchedule,
+        Holiday,
+        Horecaline = WorkSchedule
+    }
+
+    public enum DoorState
+    {
+        Closed,
+        Open
+    }
+
+    /// <summary>
+    /// How an activity's time is counted; outofshift marks computed time outside a fixed shift.
+    /// </summary>
+    public enum PresenceMode
+    {
+        work,
+        always,
+        registered,
+        nonwork,
+        outofshift
+    }
+
+    public enum RelocationChangeMode
+    {
+        set
+    }
+
+    public enum RelocationSourceMode
+    {
+        any
+    }
+
+    /// <summary>
+    /// The payroll report sorts by this, so the order of the values is the order of its sections.
+    /// </summary>
+    public enum ReportingType
+    {
+        Unknown,
+        Days,
+        Hours,
+        WageByHours,
+        FixedWage,
+        persondutynotreported
+    }
+
+    public enum WorkTimeChangeType : short
+    {
+        NewAuthentication,
+        ChangeAuthentication,
+        Deleted
+    }
+}
