@@ -30,6 +30,7 @@ namespace CSBeHereEFModel
         public DbSet<globalemail> globalemails { get; set; }
         public DbSet<holiday> holidays { get; set; }
         public DbSet<personduty> personduties { get; set; }
+        public DbSet<personsetting> personsettings { get; set; }
         public DbSet<person> persons { get; set; }
         public DbSet<relocationrule> relocationrules { get; set; }
         public DbSet<role> roles { get; set; }
@@ -48,6 +49,7 @@ namespace CSBeHereEFModel
         {
             modelBuilder.Entity<zone>().HasMany(z => z.areas).WithMany();
             modelBuilder.Entity<person>().HasMany(p => p.roles).WithMany();
+            modelBuilder.Entity<team>().HasOptional(t => t.leader).WithMany().HasForeignKey(t => t.leaderid);
         }
     }
 

@@ -14,9 +14,22 @@ namespace CSBeHereEFModel
         public bool countonlyinfixedschedule { get; set; }
     }
 
+    /// <summary>
+    /// Week schedules taken in turn, one a week, in the order of position.
+    /// </summary>
     public partial class advancedschedule
     {
         public int advancedscheduleid { get; set; }
+        public virtual ICollection<advancedscheduleweek> advancedscheduleweeks { get; set; } = new HashSet<advancedscheduleweek>();
+    }
+
+    public partial class advancedscheduleweek
+    {
+        public int advancedscheduleweekid { get; set; }
+        public int advancedscheduleid { get; set; }
+        public int position { get; set; }
+        public int weekscheduleid { get; set; }
+        public virtual weekschedule weekschedule { get; set; }
     }
 
     public partial class area
@@ -54,6 +67,8 @@ namespace CSBeHereEFModel
         public DateTime requesttime { get; set; }
         public DateTime dbwritetime { get; set; }
         public int? toareaid { get; set; }
+        [ForeignKey(nameof(toareaid))]
+        public virtual area toarea { get; set; }
         public int? persondutyid { get; set; }
         public int? activityid { get; set; }
         public string note { get; set; }
@@ -61,6 +76,12 @@ namespace CSBeHereEFModel
         public int? createdwtcid { get; set; }
         [ForeignKey(nameof(createdwtcid))]
         public virtual worktimechange createdwtc { get; set; }
+        /// <summary>
+        /// The work-time change that replaced this authentication; null = in force.
+        /// </summary>
+        public int? supersededbywtcid { get; set; }
+        [ForeignKey(nameof(supersededbywtcid))]
+        public virtual worktimechange supersededbywtc { get; set; }
     }
 
     public partial class controllerdoorstate
@@ -137,6 +158,7 @@ namespace CSBeHereEFModel
         public DateTime dt { get; set; }
         public DateTime datetimefrom { get; set; }
         public DateTime datetimeto { get; set; }
+        public int activityid { get; set; }
     }
 
     public partial class person
@@ -185,6 +207,11 @@ namespace CSBeHereEFModel
         /// Hours of counted presence in a day that earn a meal ticket.
         /// </summary>
         public decimal? mealticketafterhours { get; set; }
+        /// <summary>
+        /// The shifts the person has to work; null = none.
+        /// </summary>
+        public int? weekscheduleid { get; set; }
+        public virtual weekschedule weekschedule { get; set; }
         public virtual ICollection<persondutymonthworksum> persondutymonthworksums { get; set; } = new HashSet<persondutymonthworksum>();
         public virtual ICollection<personduty_activityxform> personduty_activityxforms { get; set; } = new HashSet<personduty_activityxform>();
     }
@@ -226,14 +253,27 @@ namespace CSBeHereEFModel
     }
 
     /// <summary>
-    /// An authorization: who authorized, and when.
+    /// An authorization: who authorized (null = nobody logged in), and when.
     /// </summary>
     public partial class presauth
     {
         public int presauthid { get; set; }
-        public int personid { get; set; }
+        public int? personid { get; set; }
         public virtual person person { get; set; }
         public DateTime authorizedat { get; set; }
+    }
+
+    /// <summary>
+    /// A saved list of persons (relatedpersonid) of a person's setting.
+    /// </summary>
+    public partial class personsetting
+    {
+        public int personsettingid { get; set; }
+        public int personid { get; set; }
+        public string settingkey { get; set; }
+        public int? relatedpersonid { get; set; }
+        [ForeignKey(nameof(relatedpersonid))]
+        public virtual person relatedperson { get; set; }
     }
 
     public partial class role
@@ -293,6 +333,11 @@ namespace CSBeHereEFModel
         public string name { get; set; }
         public int worktimeroundingid { get; set; }
         public virtual worktimerounding worktimerounding { get; set; }
+        /// <summary>
+        /// Changes and authorizes the presences and vacations of the team's members.
+        /// </summary>
+        public int? leaderid { get; set; }
+        public virtual person leader { get; set; }
     }
 
     /// <summary>
@@ -307,13 +352,18 @@ namespace CSBeHereEFModel
     }
 
     /// <summary>
-    /// A leave or absence block; presauthid null = not authorized yet.
+    /// A leave or absence block from fromdate to todate, both days included; presauthid null = not
+    /// authorized yet.
     /// </summary>
     public partial class vacation
     {
         public int vacationid { get; set; }
         public int persondutyid { get; set; }
         public virtual personduty personduty { get; set; }
+        public DateTime fromdate { get; set; }
+        public DateTime todate { get; set; }
+        public int activityid { get; set; }
+        public virtual activity activity { get; set; }
         public int? presauthid { get; set; }
         public virtual presauth presauth { get; set; }
     }
@@ -322,5 +372,22 @@ namespace CSBeHereEFModel
     {
         public int weekscheduleid { get; set; }
         public string name { get; set; }
+        public virtual ICollection<weekscheduleshift> weekscheduleshifts { get; set; } = new HashSet<weekscheduleshift>();
+    }
+
+    /// <summary>
+    /// A shift on a weekday: it starts between mintimefrom and maxtimefrom and ends between
+    /// mintimeto and maxtimeto. An end not later than mintimefrom is on the next day.
+    /// </summary>
+    public partial class weekscheduleshift
+    {
+        public int weekscheduleshiftid { get; set; }
+        public int weekscheduleid { get; set; }
+        public DayOfWeek weekday { get; set; }
+        public TimeSpan mintimefrom { get; set; }
+        public TimeSpan maxtimefrom { get; set; }
+        public TimeSpan mintimeto { get; set; }
+        public TimeSpan maxtimeto { get; set; }
+        public decimal hours { get; set; }
     }
 }

@@ -44,14 +44,22 @@ namespace CSBeHereEFModel
         outofshift
     }
 
+    /// <summary>
+    /// set: the rule's target is written; keep: the current one stays.
+    /// </summary>
     public enum RelocationChangeMode
     {
-        set
+        set,
+        keep
     }
 
+    /// <summary>
+    /// any: everybody matches; equal: only who has the rule's source value.
+    /// </summary>
     public enum RelocationSourceMode
     {
-        any
+        any,
+        equal
     }
 
     /// <summary>

@@ -101,8 +101,9 @@ namespace CSBeHereEFModel
         private string _name;
         private RelocationSourceMode _sourceactivitymode, _sourceareamode, _teammode;
         private RelocationChangeMode _targetactivitymode, _targetareamode;
-        private activity _activity;
-        private area _area;
+        private activity _activity, _sourceactivity;
+        private area _area, _sourcearea;
+        private team _team;
 
         public int relocationruleid { get => _relocationruleid; set => Set(ref _relocationruleid, value); }
         public string name { get => _name; set => Set(ref _name, value); }
@@ -112,6 +113,9 @@ namespace CSBeHereEFModel
         public RelocationSourceMode teammode { get => _teammode; set => Set(ref _teammode, value); }
         public RelocationChangeMode targetactivitymode { get => _targetactivitymode; set => Set(ref _targetactivitymode, value); }
         public RelocationChangeMode targetareamode { get => _targetareamode; set => Set(ref _targetareamode, value); }
+        public virtual activity sourceactivity { get => _sourceactivity; set => Set(ref _sourceactivity, value); }
+        public virtual area sourcearea { get => _sourcearea; set => Set(ref _sourcearea, value); }
+        public virtual team team { get => _team; set => Set(ref _team, value); }
         /// <summary>
         /// The target activity.
         /// </summary>
@@ -140,6 +144,7 @@ namespace CSBeHereEFModel
         private int? _madebypersonid, _presauthid, _areaid, _activityid;
         private DateTime _madeat, _startdatetime;
         private DateTime? _enddatetime;
+        private WorkTimeChangeType _wtctype;
         private person _person1, _person2;
         private presauth _presauth;
         private area _area;
@@ -161,6 +166,7 @@ namespace CSBeHereEFModel
         public virtual activity activity { get => _activity; set => Set(ref _activity, value); }
         public DateTime startdatetime { get => _startdatetime; set => Set(ref _startdatetime, value); }
         public DateTime? enddatetime { get => _enddatetime; set => Set(ref _enddatetime, value); }
+        public WorkTimeChangeType wtctype { get => _wtctype; set => Set(ref _wtctype, value); }
 
         public bool KeyEquals(worktimechange other) => other != null && other.worktimechangeid == worktimechangeid;
 
