@@ -26,6 +26,7 @@ namespace CSBeHereEFModel
         public DbSet<controllerwakeup> controllerwakeups { get; set; }
         public DbSet<csbehereglobal> csbehereglobals { get; set; }
         public DbSet<dooropening> dooropenings { get; set; }
+        public DbSet<exceptionlog> exceptionlogs { get; set; }
         public DbSet<executioninfo> executioninfoes { get; set; }
         public DbSet<globalemail> globalemails { get; set; }
         public DbSet<holiday> holidays { get; set; }

@@ -145,6 +145,15 @@ namespace CSBeHereEFModel
         public int? exceptionlogid { get; set; }
     }
 
+    public partial class exceptionlog
+    {
+        [Key]
+        public int id { get; set; }
+        public DateTime time { get; set; }
+        public string message { get; set; }
+        public string detail { get; set; }
+    }
+
     public partial class globalemail
     {
         public int globalemailid { get; set; }
@@ -207,6 +216,8 @@ namespace CSBeHereEFModel
         /// Hours of counted presence in a day that earn a meal ticket.
         /// </summary>
         public decimal? mealticketafterhours { get; set; }
+        public decimal? hourlywage { get; set; }
+        public decimal? fixedwage { get; set; }
         /// <summary>
         /// The shifts the person has to work; null = none.
         /// </summary>

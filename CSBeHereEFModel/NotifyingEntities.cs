@@ -178,19 +178,23 @@ namespace CSBeHereEFModel
     }
 
     /// <summary>
-    /// Rounding and automatic pauses: after createpause_after of continuous work a pause of
-    /// createpause_length with the activity is added.
+    /// Rounding and automatic pauses: the start of work is rounded up to a multiple of
+    /// roundarrival, its end down to a multiple of rounddeparture (null: not rounded); after
+    /// createpause_after of continuous work a pause of createpause_length with the activity is
+    /// added.
     /// </summary>
     public partial class worktimerounding : notifyingentity, IKeyEquatable<worktimerounding>
     {
         private int _worktimeroundingid;
         private int? _activityid;
         private string _name;
-        private TimeSpan? _createpause_after, _createpause_length;
+        private TimeSpan? _createpause_after, _createpause_length, _roundarrival, _rounddeparture;
         private activity _activity;
 
         public int worktimeroundingid { get => _worktimeroundingid; set => Set(ref _worktimeroundingid, value); }
         public string name { get => _name; set => Set(ref _name, value); }
+        public TimeSpan? roundarrival { get => _roundarrival; set => Set(ref _roundarrival, value); }
+        public TimeSpan? rounddeparture { get => _rounddeparture; set => Set(ref _rounddeparture, value); }
         public TimeSpan? createpause_after { get => _createpause_after; set => Set(ref _createpause_after, value); }
         public TimeSpan? createpause_length { get => _createpause_length; set => Set(ref _createpause_length, value); }
         public int? activityid { get => _activityid; set => Set(ref _activityid, value); }

@@ -1,4 +1,3 @@
-using CSBase;
 using CSBeHereEFModel;
 using Csbehere.Utils;
 using MilaLio.Data;
@@ -141,7 +140,7 @@ namespace MilaLio
                     wtr => wtr.activityxforms.OrderBy(ax => ax.activityxformid).Select(ax => PresenceXForms.CreateGlobalTransformer(ax, shifts, holidays)).ToList());
 
             // An authentication without an explicit duty takes the person's duty valid on the
-            // request date. Lookups by id throw if a person, duty or activity was not loaded.
+            // request date, one without an activity the default activity of its area. Lookups by id throw if a person, duty or activity was not loaded.
             presencesandpauses =
                 (from ar in authsfuture
                      .Select(a => new authforpresence()
@@ -155,7 +154,7 @@ namespace MilaLio
                                  .Where(pd => pd.fromdate <= a.requesttime && (pd.todate == null || pd.todate >= a.requesttime.Date))
                                  .DefaultIfNotSingle()
                              : personduties[a.persondutyid.Value],
-                         activity = a.activityid != null ? activities[a.activityid.Value] : null,
+                         activity = a.activityid != null ? activities[a.activityid.Value] : a.toareaid != null ? areas[a.toareaid.Value].activity : null,
                          note = a.note,
                          createdwtc = a.createdwtc,
                          authtype = a.authtype,

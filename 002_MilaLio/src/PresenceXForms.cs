@@ -1,7 +1,6 @@
 using Csbehere.Utils;
 using CSBeHereEFModel;
 using CSBeHereEFPlus;
-using CSEntity.Utils;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,6 +1,5 @@
 using System;
 using AuthenticationDeviceLib;
-using BeHereLib;
 
 namespace ImportExportLib
 {
