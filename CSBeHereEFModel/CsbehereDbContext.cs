@@ -32,6 +32,8 @@ namespace CSBeHereEFModel
         public DbSet<holiday> holidays { get; set; }
         public DbSet<personduty> personduties { get; set; }
         public DbSet<personsetting> personsettings { get; set; }
+        public DbSet<persongroupalias> persongroupaliases { get; set; }
+        public DbSet<persongroup> persongroups { get; set; }
         public DbSet<person> persons { get; set; }
         public DbSet<relocationrule> relocationrules { get; set; }
         public DbSet<role> roles { get; set; }

@@ -176,6 +176,10 @@ namespace CSBeHereEFModel
         public string firstname { get; set; }
         public string lastname { get; set; }
         public string personalnr { get; set; }
+        /// <summary>
+        /// The id of the person in the system imported from.
+        /// </summary>
+        public string externalid { get; set; }
         public bool caneditownpresence { get; set; }
         public int teamid { get; set; }
         public virtual team team { get; set; }
@@ -187,6 +191,9 @@ namespace CSBeHereEFModel
         public virtual ICollection<personduty> personduties { get; set; } = new HashSet<personduty>();
         public virtual ICollection<personmail> personmails { get; set; } = new HashSet<personmail>();
         public virtual ICollection<role> roles { get; set; } = new HashSet<role>();
+        public int? persongroupid { get; set; }
+        public virtual persongroup persongroup { get; set; }
+        public virtual ICollection<personkey> personkeys { get; set; } = new HashSet<personkey>();
 
         [NotMapped]
         public string firstnamelastname => firstname + " " + lastname;
@@ -272,6 +279,36 @@ namespace CSBeHereEFModel
         public int? personid { get; set; }
         public virtual person person { get; set; }
         public DateTime authorizedat { get; set; }
+    }
+
+    public partial class persongroup
+    {
+        public int persongroupid { get; set; }
+        public string name { get; set; }
+    }
+
+    /// <summary>
+    /// An external course name (of an import) mapped to a person group.
+    /// </summary>
+    public partial class persongroupalias
+    {
+        public int persongroupaliasid { get; set; }
+        public string alias { get; set; }
+        public int persongroupid { get; set; }
+        public virtual persongroup persongroup { get; set; }
+    }
+
+    /// <summary>
+    /// A card or chip of a person: keydata of the technology keytechid, as the text it was read
+    /// from.
+    /// </summary>
+    public partial class personkey
+    {
+        public int personkeyid { get; set; }
+        public int personid { get; set; }
+        public int keytechid { get; set; }
+        public byte[] keydata { get; set; }
+        public string text { get; set; }
     }
 
     /// <summary>
