@@ -44,6 +44,7 @@ namespace CSBeHereEFModel
         public DbSet<team> teams { get; set; }
         public DbSet<vacation> vacations { get; set; }
         public DbSet<weekschedule> weekschedules { get; set; }
+        public DbSet<wiegandbutton> wiegandbuttons { get; set; }
         public DbSet<worktimechange> worktimechanges { get; set; }
         public DbSet<worktimerounding> worktimeroundings { get; set; }
         public DbSet<zone> zones { get; set; }

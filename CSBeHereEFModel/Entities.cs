@@ -180,6 +180,10 @@ namespace CSBeHereEFModel
         /// The id of the person in the system imported from.
         /// </summary>
         public string externalid { get; set; }
+        /// <summary>
+        /// The Windows account the person signs in with, as DOMAIN\user or user.
+        /// </summary>
+        public string windowsaccount { get; set; }
         public bool caneditownpresence { get; set; }
         public int teamid { get; set; }
         public virtual team team { get; set; }
@@ -328,6 +332,18 @@ namespace CSBeHereEFModel
     {
         public int roleid { get; set; }
         public string name { get; set; }
+        public virtual ICollection<rolemodule> rolemodules { get; set; } = new HashSet<rolemodule>();
+    }
+
+    /// <summary>
+    /// The role grants the access level of the module (by its name).
+    /// </summary>
+    public partial class rolemodule
+    {
+        public int rolemoduleid { get; set; }
+        public int roleid { get; set; }
+        public string modulename { get; set; }
+        public short accesslevel { get; set; }
     }
 
     /// <summary>
@@ -414,6 +430,17 @@ namespace CSBeHereEFModel
         public virtual activity activity { get; set; }
         public int? presauthid { get; set; }
         public virtual presauth presauth { get; set; }
+    }
+
+    /// <summary>
+    /// A button of a Wiegand reader: the code it sends and the activity it chooses.
+    /// </summary>
+    public partial class wiegandbutton
+    {
+        public int wiegandbuttonid { get; set; }
+        public int code { get; set; }
+        public int? activityid { get; set; }
+        public virtual activity activity { get; set; }
     }
 
     public partial class weekschedule

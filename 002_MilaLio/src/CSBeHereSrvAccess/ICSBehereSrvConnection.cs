@@ -48,6 +48,12 @@ namespace CSBeHereSrvAccess
 
         [OperationContract]
         Task DownloadAuthLogsFromDeviceAsync(int controllerid);
+
+        /// <summary>
+        /// Unlocks the controller's door for the milliseconds.
+        /// </summary>
+        [OperationContract]
+        Task OpenDoorAsync(int controllerid, int milliseconds);
     }
 
     /// <summary>

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Windows;
 using Lantavex.Base;
 using Lantavex.UI.Generic;
-using Csbehere.Data.Interfaces;
 using Csbehere.Modules.MonthOverview;
 using CSBeHereEFModel;
 using MilaLio.Data;

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Windows;
 using Csbehere.Utils;
 using CSBeHereEFModel;
-using Csbehere.Modules.Weekschedules;
 using System.Data.Entity;
 
 namespace Csbehere.Modules.Controllers {

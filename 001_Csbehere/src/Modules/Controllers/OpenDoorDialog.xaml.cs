@@ -33,5 +33,9 @@ namespace Csbehere.Modules.Controllers {
 		public OpenDoorDialog() {
 			InitializeComponent();
 		}
+		private void OK_Click(object sender, RoutedEventArgs e) {
+			OpenFor = (UInt16)OptionsCB.SelectedItem;
+			DialogResult = true;
+		}
 	}
 }

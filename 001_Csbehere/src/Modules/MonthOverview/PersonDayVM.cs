@@ -10,7 +10,6 @@ using Lantavex.Base.Annotations;
 using Lantavex.UI.Generic;
 using Csbehere.Data.Other;
 using Csbehere.Modules.Vacations;
-using Csbehere.SpecificControls;
 using Csbehere.Utils;
 using Csbehere.Utils.Converters;
 using CSBeHereEFModel;

@@ -1,4 +1,7 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
+using Csbehere.Utils;
 using System.Data.Entity;
 using System.Windows;
 using CSBeHereEFModel;
@@ -27,6 +30,11 @@ namespace Csbehere.Modules.Zones
 		}
 
 		public override string TabTitle => Properties.Labels.Zóna+": "+CurrentItem.name;
+
+		/// <summary>
+		/// Every area, checked when it is in the zone.
+		/// </summary>
+		public IEnumerable<ItemAndChecked<area>> AreaChecks => dbctx.areas.Local.OrderBy(a => a.name).Select(a => new ItemAndChecked<area> { Item = a, InnerSet = CurrentItem.areas }).ToList();
 
 	}
 }

@@ -1,0 +1,56 @@
+using System;
+using System.Diagnostics;
+using System.Linq;
+using System.Windows;
+using CSBeHereEFModel;
+using CSBeHereSrvAccess;
+using Csbehere.AddInAccess;
+
+namespace Csbehere
+{
+    public partial class App : Application
+    {
+        /// <summary>
+        /// The person whose Windows account is the current user's; null: nobody is signed in.
+        /// </summary>
+        public static int? LoggedPersonId { get; private set; }
+
+        public static void Restart()
+        {
+            Process.Start(Environment.ProcessPath);
+            Current.Shutdown();
+        }
+
+        /// <summary>
+        /// Signs in, connects to the services, loads the add-ins they list and shows the main
+        /// window with the tray icon.
+        /// </summary>
+        protected override void OnStartup(StartupEventArgs e)
+        {
+            base.OnStartup(e);
+            ShutdownMode = ShutdownMode.OnExplicitShutdown;
+            try
+            {
+                using (var ctx = new CsbehereDbContext())
+                {
+                    var user = Environment.UserName;
+                    var account = Environment.UserDomainName + "\\" + user;
+                    LoggedPersonId = ctx.persons.Where(p => p.windowsaccount == account || p.windowsaccount == user).Select(p => (int?)p.personid).FirstOrDefault();
+                }
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show("Nelze se připojit k databázi: " + ex.GetBaseException().Message, "CS BeHere", MessageBoxButton.OK, MessageBoxImage.Error);
+                Shutdown();
+                return;
+            }
+            CSBehereSrvConnection.Instance.Connect().Wait();
+            var errors = AddinStore.LoadAddins().ToList();
+            if (errors.Any())
+                MessageBox.Show(string.Join(Environment.NewLine, errors), "Addiny", MessageBoxButton.OK, MessageBoxImage.Warning);
+            MainWindow = new Csbehere.Main.MainWindow();
+            MainWindow.Show();
+            Csbehere.Main.NotifyIcon.Instance.ShowIcon();
+        }
+    }
+}
