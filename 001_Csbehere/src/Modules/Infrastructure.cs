@@ -22,6 +22,12 @@ namespace Csbehere.Modules
         public static class Vyhodnoceni
         {
             public static readonly string Prehledy = "Vyhodnocení/Přehledy";
+            public static readonly string Vykazy = "Vyhodnocení/Výkazy";
+        }
+
+        public static class Sprava
+        {
+            public static readonly string Zarizeni = "Správa/Zařízení";
         }
 
         public static class BazovaData

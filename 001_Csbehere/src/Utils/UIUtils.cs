@@ -238,3 +238,31 @@ namespace Csbehere.Utils
         public static void SetPredicate(DependencyObject d, Predicate<object> value) => d.SetValue(PredicateProperty, value);
     }
 }
+
+namespace Csbehere.Utils.Converters
+{
+    /// <summary>
+    /// The value of a dictionary (first value) under a key (second value); 0 when it has none.
+    /// </summary>
+    public class DictionaryValueConverter : IMultiValueConverter
+    {
+        public object Convert(object[] values, Type targetType, object parameter, CultureInfo culture)
+            => values[0] is IDictionary d && values[1] != null && d.Contains(values[1]) ? d[values[1]] : 0;
+
+        public object[] ConvertBack(object value, Type[] targetTypes, object parameter, CultureInfo culture) => throw new NotSupportedException();
+    }
+}
+
+namespace Csbehere.Utils.Converters
+{
+    /// <summary>
+    /// A chosen day as the first day of its month.
+    /// </summary>
+    public class MonthConverter : IValueConverter
+    {
+        public object Convert(object value, Type targetType, object parameter, CultureInfo culture) => value;
+
+        public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
+            => value is DateTime d ? new DateTime(d.Year, d.Month, 1) : Binding.DoNothing;
+    }
+}
