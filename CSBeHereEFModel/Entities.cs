@@ -359,11 +359,18 @@ namespace CSBeHereEFModel
         public bool canOpenDoor { get; set; }
     }
 
+    /// <summary>
+    /// A job of jobtype (its type name) run by the cron expression with the parameters jobdata
+    /// (a JSON object of strings).
+    /// </summary>
     public partial class scheduledjob
     {
         public int scheduledjobid { get; set; }
         public string friendlyname { get; set; }
         public bool notifyiffailed { get; set; }
+        public string jobtype { get; set; }
+        public string jobdata { get; set; }
+        public string cronexpression { get; set; }
     }
 
     public partial class signal

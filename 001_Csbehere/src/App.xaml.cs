@@ -1,10 +1,14 @@
 using System;
+using System.Configuration;
 using System.Diagnostics;
 using System.Linq;
+using System.Threading.Tasks;
 using System.Windows;
 using CSBeHereEFModel;
 using CSBeHereSrvAccess;
 using Csbehere.AddInAccess;
+using MilaLio.Logging;
+using MilaLio.Scheduling;
 
 namespace Csbehere
 {
@@ -45,6 +49,8 @@ namespace Csbehere
                 return;
             }
             CSBehereSrvConnection.Instance.Connect().Wait();
+            if (ConfigurationManager.AppSettings["RunScheduler"] == "true")
+                JobScheduler.Start().ContinueWith(t => ExceptionLogging.LogHandledException(t.Exception, true), TaskContinuationOptions.OnlyOnFaulted);
             var errors = AddinStore.LoadAddins().ToList();
             if (errors.Any())
                 MessageBox.Show(string.Join(Environment.NewLine, errors), "Addiny", MessageBoxButton.OK, MessageBoxImage.Warning);

@@ -6,8 +6,22 @@ using System.Text.RegularExpressions;
 
 namespace MilaLio.Scheduling.Jobs
 {
-	public abstract class BackupDbJob : ATypedBase<string, string>
+	/// <summary>
+	/// Backs the database up into the backup folder of csbehereglobals; the file name may hold
+	/// date formats in brackets.
+	/// </summary>
+	public class BackupDbJob : ATypedBase<string, string>
 	{
+		public override (bool success, string result) DoJob(string filename, string description)
+		{
+			string connectionstring;
+			using (var ctx = new CSBeHereEFModel.CsbehereDbContext())
+				connectionstring = ctx.Database.Connection.ConnectionString;
+			var name = ReplaceControlSequences(filename, DateTime.Now);
+			DBUtils.BackupDBInteractive(connectionstring, name, description, true, _ => { });
+			return (true, $"Záloha {name} vytvořena.");
+		}
+
 		public static readonly string ControlSequenceRegex = @"\[([^]]+)\]";
 		/// <summary>
 		/// Each [format] is replaced by the date formatted with that .NET format string, e.g.

@@ -1,12 +1,29 @@
 using CSBeHereEFModel;
+using System.Linq;
 using System.Linq.Expressions;
 
 namespace MilaLio.Scheduling.Jobs
 {
 	/// <summary>
-	/// Takes one string parameter from the job data map.
+	/// Deletes the records of job runs that finished more days ago than its parameter says.
 	/// </summary>
-	public abstract class DeleteJobHistoryJob : ATypedBase<string>
+	public class DeleteJobHistoryJob : ATypedBase<string>
 	{
+		public override (bool success, string result) DoJob(string olderthandays)
+		{
+			using (var ctx = new CsbehereDbContext())
+			{
+				var old = ToDelete(ctx.executioninfoes, System.DateTime.Now, int.Parse(olderthandays)).ToList();
+				ctx.executioninfoes.RemoveRange(old);
+				ctx.SaveChanges();
+				return (true, $"Smazáno {old.Count} záznamů o během úloh.");
+			}
+		}
+
+		public static IQueryable<executioninfo> ToDelete(IQueryable<executioninfo> runs, System.DateTime now, int olderthandays)
+		{
+			var limit = now.AddDays(-olderthandays);
+			return runs.Where(ei => ei.finish < limit);
+		}
 	}
 }
