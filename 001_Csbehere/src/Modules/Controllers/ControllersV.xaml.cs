@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Data.Entity;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
@@ -33,6 +35,12 @@ namespace Csbehere.Modules.Controllers
     public class ControllersVM : TableVMBase<controller, ControllerV, ControllerVM>
     {
         protected override string GenericTitle => Properties.Labels.Radice;
+
+        protected override void FillItems()
+        {
+            using (var ctx = new CsbehereDbContext())
+                Items = new ObservableCollection<controller>(ctx.controllers.Include(c => c.weekschedule).OrderBy(c => c.name));
+        }
 
         protected override void CreateContextButtons(List<ButtonData> list)
         {

@@ -22,12 +22,12 @@ namespace Csbehere.Modules.MonthOverview
         {
             InitializeComponent();
             var vm = new MonthOverviewVM();
-            DataContext = vm;
             vm.PropertyChanged += (s, e) =>
             {
                 if (e.PropertyName == nameof(MonthOverviewVM.Persons))
                     BuildColumns(vm);
             };
+            DataContext = vm;
         }
 
         private void BuildColumns(MonthOverviewVM vm)
