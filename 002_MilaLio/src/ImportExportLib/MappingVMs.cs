@@ -23,25 +23,53 @@ namespace ImportExportLib
     }
 
     /// <summary>
+    /// External names of an import, those without a saved alias to be mapped; Save writes an
+    /// alias for each mapped one.
+    /// </summary>
+    public abstract class AliasMapVM<T> : VMBase where T : class
+    {
+        protected readonly HashSet<string> names;
+        protected readonly Dictionary<string, int> aliascounts;
+
+        protected AliasMapVM(HashSet<string> names, Dictionary<string, int> aliascounts)
+        {
+            this.names = names;
+            this.aliascounts = aliascounts;
+            Mapping = new ObservableCollection<MapItem<T>>(names.Where(n => !aliascounts.ContainsKey(n)).OrderBy(n => n).Select(n => new MapItem<T>(n)));
+        }
+
+        public ObservableCollection<MapItem<T>> Mapping { get; }
+
+        protected abstract void AddAliases(CsbehereDbContext ctx, IEnumerable<MapItem<T>> mapped);
+
+        public void Save()
+        {
+            var mapped = Mapping.Where(m => m.Target != null && !aliascounts.ContainsKey(m.ExternalName)).ToList();
+            using (var ctx = new CsbehereDbContext())
+            {
+                AddAliases(ctx, mapped);
+                ctx.SaveChanges();
+            }
+            foreach (var m in mapped)
+                aliascounts[m.ExternalName] = 1;
+        }
+    }
+
+    /// <summary>
     /// The external team names of an import that no team alias knows yet, to map to teams.
     /// </summary>
-    public class ExternalTeamMapVM : VMBase
+    public class ExternalTeamMapVM : AliasMapVM<team>
     {
-        private readonly HashSet<string> names;
         private readonly team defaultTeam;
-        private readonly Dictionary<string, int> aliascounts;
 
         public ExternalTeamMapVM(HashSet<string> externalTeamNames, team defaultTeam) : this(externalTeamNames, defaultTeam, Load(externalTeamNames, out var counts), counts)
         {
         }
 
-        internal ExternalTeamMapVM(HashSet<string> externalTeamNames, team defaultTeam, List<team> teams, Dictionary<string, int> aliascounts)
+        internal ExternalTeamMapVM(HashSet<string> externalTeamNames, team defaultTeam, List<team> teams, Dictionary<string, int> aliascounts) : base(externalTeamNames, aliascounts)
         {
-            names = externalTeamNames;
             this.defaultTeam = defaultTeam;
-            this.aliascounts = aliascounts;
             Teams = teams;
-            Mapping = new ObservableCollection<MapItem<team>>(names.Where(n => !aliascounts.ContainsKey(n)).OrderBy(n => n).Select(n => new MapItem<team>(n)));
         }
 
         private static List<team> Load(HashSet<string> names, out Dictionary<string, int> counts)
@@ -53,7 +81,6 @@ namespace ImportExportLib
             }
         }
 
-        public ObservableCollection<MapItem<team>> Mapping { get; }
         public List<team> Teams { get; }
 
         /// <summary>
@@ -65,20 +92,8 @@ namespace ImportExportLib
                 m.Target = Teams.FirstOrDefault(t => t.teamid == defaultTeam.teamid) ?? defaultTeam;
         }
 
-        /// <summary>
-        /// Writes an alias for each mapped name.
-        /// </summary>
-        public void Save()
-        {
-            var mapped = Mapping.Where(m => m.Target != null && !aliascounts.ContainsKey(m.ExternalName)).ToList();
-            using (var ctx = new CsbehereDbContext())
-            {
-                ctx.teamaliases.AddRange(mapped.Select(m => new teamalias { teamalias1 = m.ExternalName, teamid = m.Target.teamid }));
-                ctx.SaveChanges();
-            }
-            foreach (var m in mapped)
-                aliascounts[m.ExternalName] = 1;
-        }
+        protected override void AddAliases(CsbehereDbContext ctx, IEnumerable<MapItem<team>> mapped)
+            => ctx.teamaliases.AddRange(mapped.Select(m => new teamalias { teamalias1 = m.ExternalName, teamid = m.Target.teamid }));
 
         /// <summary>
         /// Every name has exactly one saved alias.
@@ -90,21 +105,15 @@ namespace ImportExportLib
     /// The courses of an import that no person group alias knows yet, to map to person groups;
     /// a course left unmapped gets a group of its own at the import.
     /// </summary>
-    public class CoursePersongroupMapVM : VMBase
+    public class CoursePersongroupMapVM : AliasMapVM<persongroup>
     {
-        private readonly HashSet<string> names;
-        private readonly Dictionary<string, int> aliascounts;
-
         public CoursePersongroupMapVM(HashSet<string> groupNames) : this(groupNames, Load(groupNames, out var counts), counts)
         {
         }
 
-        internal CoursePersongroupMapVM(HashSet<string> groupNames, List<persongroup> groups, Dictionary<string, int> aliascounts)
+        internal CoursePersongroupMapVM(HashSet<string> groupNames, List<persongroup> groups, Dictionary<string, int> aliascounts) : base(groupNames, aliascounts)
         {
-            names = groupNames;
-            this.aliascounts = aliascounts;
             PersonGroups = groups;
-            Mapping = new ObservableCollection<MapItem<persongroup>>(names.Where(n => !aliascounts.ContainsKey(n)).OrderBy(n => n).Select(n => new MapItem<persongroup>(n)));
         }
 
         private static List<persongroup> Load(HashSet<string> names, out Dictionary<string, int> counts)
@@ -116,23 +125,10 @@ namespace ImportExportLib
             }
         }
 
-        public ObservableCollection<MapItem<persongroup>> Mapping { get; }
         public List<persongroup> PersonGroups { get; }
 
-        /// <summary>
-        /// Writes an alias for each course mapped to a group.
-        /// </summary>
-        public void Save()
-        {
-            var mapped = Mapping.Where(m => m.Target != null && !aliascounts.ContainsKey(m.ExternalName)).ToList();
-            using (var ctx = new CsbehereDbContext())
-            {
-                ctx.persongroupaliases.AddRange(mapped.Select(m => new persongroupalias { alias = m.ExternalName, persongroupid = m.Target.persongroupid }));
-                ctx.SaveChanges();
-            }
-            foreach (var m in mapped)
-                aliascounts[m.ExternalName] = 1;
-        }
+        protected override void AddAliases(CsbehereDbContext ctx, IEnumerable<MapItem<persongroup>> mapped)
+            => ctx.persongroupaliases.AddRange(mapped.Select(m => new persongroupalias { alias = m.ExternalName, persongroupid = m.Target.persongroupid }));
 
         /// <summary>
         /// No course has more than one alias.

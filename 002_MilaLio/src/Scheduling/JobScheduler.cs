@@ -36,9 +36,9 @@ namespace MilaLio.Scheduling
             using (var ctx = new CsbehereDbContext())
                 rows = ctx.scheduledjobs.ToList();
             await scheduler.Clear();
-            foreach (var row in rows.Where(r => !string.IsNullOrEmpty(r.cronexpression) && JobType(r.jobtype) != null))
+            foreach (var (row, type) in rows.Where(r => !string.IsNullOrEmpty(r.cronexpression)).Select(r => (r, JobType(r.jobtype))).Where(j => j.Item2 != null))
                 await scheduler.ScheduleJob(
-                    JobBuilder.Create(JobType(row.jobtype)).WithIdentity(row.scheduledjobid.ToString()).UsingJobData(ToMap(row.jobdata)).Build(),
+                    JobBuilder.Create(type).WithIdentity(row.scheduledjobid.ToString()).UsingJobData(ToMap(row.jobdata)).Build(),
                     TriggerBuilder.Create().WithIdentity("1", row.scheduledjobid.ToString()).WithCronSchedule(row.cronexpression).Build());
         }
 

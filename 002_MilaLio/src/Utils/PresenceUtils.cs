@@ -217,15 +217,11 @@ namespace MilaLio.Utils
 
         private static IEnumerable<onepresence> Pieces(roundedpresence rp, List<simplefromtoactivity> cuts, Dictionary<int, area> areas)
         {
-            onepresence piece(activity act, DateTime? from, DateTime? to) => new onepresence
-            {
-                activity = act,
-                from = from,
-                to = to,
-                name = rp.areaid != null && areas.TryGetValue(rp.areaid.Value, out var a) ? a.name : null,
-                authorizationmissing = rp.worktimechanges.Any(w => w.presauthid == null && w.presauth == null),
-                authorizedby = rp.worktimechanges.Where(w => w.presauth?.personid != null).Select(w => w.presauth.personid.Value).ToList()
-            };
+            var name = rp.areaid != null && areas.TryGetValue(rp.areaid.Value, out var a) ? a.name : null;
+            var authorizationmissing = rp.worktimechanges.Any(w => w.presauthid == null && w.presauth == null);
+            var authorizedby = rp.worktimechanges.Where(w => w.presauth?.personid != null).Select(w => w.presauth.personid.Value).ToList();
+            onepresence piece(activity act, DateTime? from, DateTime? to)
+                => new onepresence { activity = act, from = from, to = to, name = name, authorizationmissing = authorizationmissing, authorizedby = authorizedby };
             var cursor = rp.roundedfrom;
             foreach (var c in cuts)
             {

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Windows;
 using Lantavex.Base;
 using Lantavex.UI.Generic;
+using Csbehere.Utils;
 using MilaLio;
 using MilaLio.Data;
 using MilaLio.Utils;
@@ -67,8 +68,7 @@ namespace Csbehere.Data.Other
             get
             {
                 var inday = IntervalInDay;
-                var pauses = Pauses.Select(p => new Interval(p.From, p.To)).Where(p => p.IsIntersecting(inday)).Select(p => p.Intersect(inday).Length);
-                var net = inday.Length - new TimeSpan(pauses.Sum(p => p.Ticks));
+                var net = inday.Length - Pauses.Select(p => new Interval(p.From, p.To)).Where(p => p.IsIntersecting(inday)).Sum(p => p.Intersect(inday).Length);
                 return net > TimeSpan.Zero ? net : TimeSpan.Zero;
             }
         }
