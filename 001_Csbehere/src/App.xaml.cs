@@ -1,9 +1,11 @@
 using System;
 using System.Configuration;
 using System.Diagnostics;
+using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
+using System.Windows.Markup;
 using CSBeHereEFModel;
 using CSBeHereSrvAccess;
 using Csbehere.AddInAccess;
@@ -33,6 +35,7 @@ namespace Csbehere
         {
             base.OnStartup(e);
             ShutdownMode = ShutdownMode.OnExplicitShutdown;
+            FrameworkElement.LanguageProperty.OverrideMetadata(typeof(FrameworkElement), new FrameworkPropertyMetadata(XmlLanguage.GetLanguage(CultureInfo.CurrentCulture.IetfLanguageTag)));
             try
             {
                 using (var ctx = new CsbehereDbContext())
@@ -48,6 +51,8 @@ namespace Csbehere
                 Shutdown();
                 return;
             }
+            // The tray subscribes to the connection's errors: it exists before the first connect.
+            var tray = Csbehere.Main.NotifyIcon.Instance;
             CSBehereSrvConnection.Instance.Connect().Wait();
             if (ConfigurationManager.AppSettings["RunScheduler"] == "true")
                 JobScheduler.Start().ContinueWith(t => ExceptionLogging.LogHandledException(t.Exception, true), TaskContinuationOptions.OnlyOnFaulted);
@@ -56,7 +61,7 @@ namespace Csbehere
                 MessageBox.Show(string.Join(Environment.NewLine, errors), "Addiny", MessageBoxButton.OK, MessageBoxImage.Warning);
             MainWindow = new Csbehere.Main.MainWindow();
             MainWindow.Show();
-            Csbehere.Main.NotifyIcon.Instance.ShowIcon();
+            tray.ShowIcon();
         }
     }
 }
