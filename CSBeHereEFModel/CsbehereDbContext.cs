@@ -54,6 +54,17 @@ namespace CSBeHereEFModel
             modelBuilder.Entity<zone>().HasMany(z => z.areas).WithMany();
             modelBuilder.Entity<person>().HasMany(p => p.roles).WithMany();
             modelBuilder.Entity<team>().HasOptional(t => t.leader).WithMany().HasForeignKey(t => t.leaderid);
+            modelBuilder.Entity<rolecontroller>().HasKey(rc => new { rc.controllerid, rc.roleid });
+            // A row that other rows still reference is not deleted; only its parts (shifts, keys,
+            // door rights, aliases, links and the like) go with it.
+            modelBuilder.Entity<person>().HasRequired(p => p.team).WithMany().HasForeignKey(p => p.teamid).WillCascadeOnDelete(false);
+            modelBuilder.Entity<team>().HasRequired(t => t.worktimerounding).WithMany().HasForeignKey(t => t.worktimeroundingid).WillCascadeOnDelete(false);
+            modelBuilder.Entity<advancedscheduleweek>().HasRequired(w => w.weekschedule).WithMany().HasForeignKey(w => w.weekscheduleid).WillCascadeOnDelete(false);
+            modelBuilder.Entity<worktimechange>().HasRequired(w => w.person2).WithMany().HasForeignKey(w => w.personid).WillCascadeOnDelete(false);
+            modelBuilder.Entity<dooropening>().HasRequired(d => d.controller).WithMany().HasForeignKey(d => d.controllerid).WillCascadeOnDelete(false);
+            modelBuilder.Entity<signal>().HasRequired(s => s.authentdevice).WithMany().HasForeignKey(s => s.authentdeviceid).WillCascadeOnDelete(false);
+            modelBuilder.Entity<vacation>().HasRequired(v => v.activity).WithMany().HasForeignKey(v => v.activityid).WillCascadeOnDelete(false);
+            modelBuilder.Entity<vacation>().HasRequired(v => v.personduty).WithMany().HasForeignKey(v => v.persondutyid).WillCascadeOnDelete(false);
         }
     }
 

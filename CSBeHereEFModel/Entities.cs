@@ -351,7 +351,6 @@ namespace CSBeHereEFModel
     /// </summary>
     public partial class rolecontroller
     {
-        public int rolecontrollerid { get; set; }
         public int roleid { get; set; }
         public virtual role role { get; set; }
         public int controllerid { get; set; }

@@ -38,17 +38,15 @@ namespace CSBeHereEFModel
         public static bool CanChange(int? person, person other) => person == null || other.personid != person && other.team?.leaderid == person;
 
         /// <summary>
-        /// One presauth of the authorizer for every change and vacation not yet authorized; throws
-        /// when the authorizer may not change one of their persons.
+        /// One presauth of the authorizer for every change and vacation not yet authorized whose
+        /// person the authorizer may change; the others stay as they are.
         /// </summary>
         public static presauth Authorize(IEnumerable<worktimechange> wtcs, IEnumerable<vacation> vacations, int? authorizer, DateTime now)
         {
-            if (wtcs.Any(w => !CanChange(authorizer, w.person2)) || vacations.Any(v => !CanChange(authorizer, v.personduty.person)))
-                throw new UnauthorizedAccessException("Nemáte oprávnění pro autorizaci prezence.");
             var pa = new presauth { personid = authorizer, authorizedat = now };
-            foreach (var w in wtcs.Where(w => w.presauthid == null))
+            foreach (var w in wtcs.Where(w => w.presauthid == null && CanChange(authorizer, w.person2)))
                 w.presauth = pa;
-            foreach (var v in vacations.Where(v => v.presauthid == null))
+            foreach (var v in vacations.Where(v => v.presauthid == null && CanChange(authorizer, v.personduty.person)))
                 v.presauth = pa;
             return pa;
         }

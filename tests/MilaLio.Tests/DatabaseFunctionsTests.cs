@@ -172,18 +172,19 @@ namespace MilaLio.Tests
         }
 
         [Fact]
-        public void AuthorizationWritesOnePresauthForWhatIsNotAuthorizedYet()
+        public void AuthorizationWritesOnePresauthForWhatIsNotAuthorizedYetAndMayBeChanged()
         {
             var member = new person { personid = 1, team = new team { leaderid = 2 } };
             var wtc = new worktimechange { person2 = member };
+            var own = new worktimechange { person2 = new person { personid = 2, team = member.team } };
             var done = new vacation { presauthid = 4, personduty = new personduty { person = member } };
 
-            var pa = Rights.Authorize(new[] { wtc }, new[] { done }, 2, Mon);
+            var pa = Rights.Authorize(new[] { wtc, own }, new[] { done }, 2, Mon);
 
             Assert.Equal((2, Mon), (pa.personid.Value, pa.authorizedat));
             Assert.Same(pa, wtc.presauth);
+            Assert.Null(own.presauth);
             Assert.Null(done.presauth);
-            Assert.Throws<UnauthorizedAccessException>(() => Rights.Authorize(new[] { new worktimechange { person2 = member } }, new vacation[0], 3, Mon));
         }
 
         [Fact]

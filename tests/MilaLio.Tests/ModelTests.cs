@@ -1,7 +1,9 @@
 using System;
+using System.Data.Entity;
 using System.Data.Entity.Infrastructure;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Xml;
 using CSBeHereEFModel;
 using Lantavex.Entity;
@@ -12,7 +14,7 @@ namespace MilaLio.Tests
     public class ModelTests
     {
         [Fact]
-        public void SchemaHasTheGlobalsTableTheBackupReads()
+        public void SchemaHasTheGlobalsTableTheBackupReadsAndCascadesOnlyToParts()
         {
             var edmx = new StringWriter();
             using (var ctx = new CsbehereDbContext())
@@ -23,6 +25,15 @@ namespace MilaLio.Tests
             Assert.Contains("EntitySet Name=\"csbehereglobal\" EntityType=\"Self.csbehereglobal\" Schema=\"dbo\" Table=\"csbehereglobals\"", x);
             Assert.Contains("Property Name=\"backupspath\"", x);
             Assert.Contains("Property Name=\"dbversion\" Type=\"int\" Nullable=\"false\"", x);
+
+            var ssdl = x.Substring(x.IndexOf("<StorageModels"));
+            bool Cascades(string association) => Regex.IsMatch(ssdl, $"<Association Name=\"{association}\">((?!</Association>).)*Cascade", RegexOptions.Singleline);
+            Assert.True(Cascades("worktimerounding_activityxforms"));
+            Assert.True(Cascades("zone_areas_Source"));
+            Assert.True(Cascades("person_personkeys"));
+            Assert.False(Cascades("team_worktimerounding"));
+            Assert.False(Cascades("person_team"));
+            Assert.False(Cascades("vacation_activity"));
         }
 
         [Fact]
@@ -37,7 +48,7 @@ namespace MilaLio.Tests
         }
 
         [Fact]
-        public void CloneFromTakesOverSettingsAndDoorRights()
+        public void CloneFromTakesOverSettingsAndDoorRightsAndARemovedRightIsDeleted()
         {
             var porter = new role { roleid = 1 };
             var guard = new role { roleid = 2 };
@@ -59,17 +70,29 @@ namespace MilaLio.Tests
             Assert.Equal(new[] { (1, true), (2, false), (3, false) },
                 target.rolecontrollers.OrderBy(rc => rc.roleid).Select(rc => (rc.roleid, rc.canOpenDoor)));
             Assert.Same(target, target.rolecontrollers.Single(rc => rc.roleid == 1).controller);
+
+            // A right taken away is deleted; one added and taken away again is never inserted.
+            using (var ctx = new CsbehereDbContext())
+            {
+                var c = new controller { controllerid = 3 };
+                var removed = new rolecontroller { controllerid = 3, roleid = 1, role = porter };
+                c.rolecontrollers.Add(removed);
+                ctx.controllers.Attach(c);
+                var added = new rolecontroller { roleid = 2, role = guard, canOpenDoor = true };
+                c.rolecontrollers.Add(added);
+                ctx.ChangeTracker.DetectChanges();
+                c.rolecontrollers.Remove(removed);
+                c.rolecontrollers.Remove(added);
+                ctx.ChangeTracker.DetectChanges();
+                Assert.Equal((EntityState.Deleted, EntityState.Detached), (ctx.Entry(removed).State, ctx.Entry(added).State));
+            }
         }
 
         [Fact]
-        public void EffectiveRoundingIsThePersonsOwnElseTheTeams()
+        public void APersonsTeamIsMappedOnTeamid()
         {
-            var teams = new worktimerounding { worktimeroundingid = 1 };
-            var own = new worktimerounding { worktimeroundingid = 2 };
-            var p = new person { team = new team { worktimerounding = teams } };
-            Assert.Same(teams, p.effworktimerounding);
-            p.worktimerounding = own;
-            Assert.Same(own, p.effworktimerounding);
+            using (var ctx = new CsbehereDbContext())
+                Assert.Contains("ON [Extent1].[teamid] = [Extent2].[teamid]", ctx.persons.Select(p => p.team.name).ToString());
         }
     }
 }

@@ -72,16 +72,9 @@ namespace Csbehere.Modules.UnauthorizedPresence
 
         private void Authorize()
         {
-            try
-            {
-                using (var ctx = new CsbehereDbContext())
-                    ctx.TestAndAuthorizePresences(Items.Where(r => r.worktimechangeid != null).Select(r => r.worktimechangeid.Value).ToArray(),
-                        Items.Where(r => r.vacationid != null).Select(r => r.vacationid.Value).ToArray(), App.LoggedPersonId);
-            }
-            catch (UnauthorizedAccessException e)
-            {
-                MessageBox.Show(e.Message);
-            }
+            using (var ctx = new CsbehereDbContext())
+                ctx.TestAndAuthorizePresences(Items.Where(r => r.worktimechangeid != null).Select(r => r.worktimechangeid.Value).ToArray(),
+                    Items.Where(r => r.vacationid != null).Select(r => r.vacationid.Value).ToArray(), App.LoggedPersonId);
             Load();
         }
     }
