@@ -123,19 +123,22 @@ namespace CSBeHereEFModel
         /// <summary>
         /// Writes the presence of wtc (its area and activity from startdatetime to enddatetime, open
         /// when null) over auths, the person's effective authentications. The replaced ones and
-        /// every one within the presence are superseded by wtc. New: a start pass and, unless the
-        /// end is an existing pass (endsatpass), an end pass back to where the last remaining pass
-        /// before the end put the person. Returns the new passes.
+        /// every one within the presence are superseded by wtc; a stay that the start falls into is
+        /// changed too. New: a start pass and, unless an effective pass stands at the end, an end
+        /// pass back to where the last remaining pass before the end put the person. Returns the
+        /// new passes.
         /// </summary>
         public static List<authentication> Edit(IEnumerable<authentication> auths, worktimechange wtc, ICollection<int> replaced, int? persondutyid, string note, bool endsatpass)
         {
             var start = wtc.startdatetime;
             var end = wtc.enddatetime;
             var list = auths.OrderBy(a => a.requesttime).ThenBy(a => a.dbwritetime).ToList();
-            Supersede(list.Where(a => replaced.Contains(a.authenticationid) || a.requesttime >= start && (end == null || a.requesttime < end)), wtc);
+            var before = list.LastOrDefault(a => a.requesttime < start);
+            var cut = before?.toareaid != null && list.All(a => a.requesttime != start) ? before : null;
+            Supersede(list.Where(a => replaced.Contains(a.authenticationid) || a.requesttime >= start && (end == null || a.requesttime < end)), wtc, cut);
 
             var created = new List<authentication> { Pass(wtc, start, wtc.areaid, wtc.activityid, persondutyid, note) };
-            if (end != null && !endsatpass)
+            if (end != null && !endsatpass && !list.Any(a => a.requesttime == end && a.supersededbywtc == null))
             {
                 var back = list.LastOrDefault(a => a.requesttime < end && !replaced.Contains(a.authenticationid));
                 created.Add(Pass(wtc, end.Value, back?.toareaid, back?.activityid, back?.persondutyid, null));
@@ -144,15 +147,15 @@ namespace CSBeHereEFModel
         }
 
         /// <summary>
-        /// The presence that start begins lasts until the next pass to another area or activity;
-        /// start and the passes to the same area and activity after it are superseded by wtc, and a
-        /// new pass at the start puts the person out of every area. auths: the person's effective
-        /// authentications from start on.
+        /// The presence that start begins is the block of the following stays of the same activity
+        /// (the pass's, else its area's) and duty; start and the inner passes are superseded by
+        /// wtc, and a new pass at the start puts the person out of every area. auths: the person's
+        /// effective authentications from start on.
         /// </summary>
         public static List<authentication> Delete(IEnumerable<authentication> auths, authentication start, worktimechange wtc)
         {
             var later = auths.Where(a => a != start && a.requesttime >= start.requesttime).OrderBy(a => a.requesttime).ThenBy(a => a.dbwritetime).ToList();
-            var inner = later.TakeWhile(a => a.toareaid == start.toareaid && a.activityid == start.activityid).ToList();
+            var inner = later.TakeWhile(a => a.toareaid != null && (a.activityid ?? a.toarea?.activityid) == (start.activityid ?? start.toarea?.activityid) && a.persondutyid == start.persondutyid).ToList();
             wtc.startdatetime = start.requesttime;
             wtc.enddatetime = later.Skip(inner.Count).FirstOrDefault()?.requesttime;
             wtc.areaid = start.toareaid;
@@ -161,10 +164,10 @@ namespace CSBeHereEFModel
             return new List<authentication> { Pass(wtc, start.requesttime, null, null, null, null) };
         }
 
-        private static void Supersede(IEnumerable<authentication> auths, worktimechange wtc)
+        private static void Supersede(IEnumerable<authentication> auths, worktimechange wtc, authentication cut = null)
         {
             var list = auths.ToList();
-            if (list.Any(a => a.createdwtc?.presauthid != null))
+            if (list.Append(cut).Any(a => a?.createdwtc?.presauthid != null))
                 throw new PresenceAlreadyAuthorizedException("Požadovaná úprava by pozměnila už autorizovanou prezenci.", null);
             foreach (var a in list)
                 a.supersededbywtc = wtc;

@@ -145,6 +145,10 @@ namespace MilaLio.Tests
             var wtc2 = new worktimechange { personid = 1, areaid = 20, startdatetime = Mon.AddHours(9), enddatetime = Mon.AddHours(16) };
             Assert.Single(Presences.Edit(auths.Take(1).Concat(created).ToList(), wtc2, new List<int> { 1 }, null, null, true));
             Assert.Same(wtc2, auths[0].supersededbywtc);
+
+            // A custom end where the next stay begins keeps that stay.
+            var day = new List<authentication> { Pass(1, Mon.AddHours(8), 10), Pass(2, Mon.AddHours(12), 30), Pass(3, Mon.AddHours(16), null) };
+            Assert.Single(Presences.Edit(day, new worktimechange { areaid = 20, startdatetime = Mon.AddHours(8), enddatetime = Mon.AddHours(12) }, new List<int> { 1 }, null, null, false));
         }
 
         [Fact]
@@ -155,6 +159,8 @@ namespace MilaLio.Tests
 
             Assert.Throws<PresenceAlreadyAuthorizedException>(() => Presences.Edit(auths, new worktimechange { startdatetime = Mon.AddHours(11) }, new List<int>(), null, null, false));
             Assert.Throws<PresenceAlreadyAuthorizedException>(() => Presences.Delete(new[] { auths[1] }, auths[1], new worktimechange()));
+            var stay = new List<authentication> { Pass(3, Mon.AddHours(8), 10, authorized), Pass(4, Mon.AddHours(16), null, authorized) };
+            Assert.Throws<PresenceAlreadyAuthorizedException>(() => Presences.Edit(stay, new worktimechange { startdatetime = Mon.AddHours(10), enddatetime = Mon.AddHours(11) }, new List<int>(), null, null, false));
             Assert.All(auths, a => Assert.Null(a.supersededbywtc));
         }
 
@@ -162,6 +168,7 @@ namespace MilaLio.Tests
         public void DeleteSupersedesThePresenceWithItsInnerPassesAndLeavesThePersonOut()
         {
             var auths = new List<authentication> { Pass(1, Mon.AddHours(8), 10), Pass(2, Mon.AddHours(9), 10), Pass(3, Mon.AddHours(12), 20) };
+            auths[2].activityid = 6;
             var wtc = new worktimechange { personid = 1 };
 
             var created = Presences.Delete(auths, auths[0], wtc).Single();
@@ -169,6 +176,13 @@ namespace MilaLio.Tests
             Assert.Equal(new[] { wtc, wtc, null }, auths.Select(a => a.supersededbywtc));
             Assert.Equal((Mon.AddHours(8), (int?)null), (created.requesttime, created.toareaid));
             Assert.Equal((Mon.AddHours(8), (DateTime?)Mon.AddHours(12), (int?)10), (wtc.startdatetime, wtc.enddatetime, wtc.areaid));
+
+            // Areas of the same default activity make one block.
+            var block = new List<authentication> { Pass(4, Mon.AddHours(8), 10), Pass(5, Mon.AddHours(12), 20), Pass(6, Mon.AddHours(16), null) };
+            block[0].toarea = new area { activityid = 5 };
+            block[1].toarea = new area { activityid = 5 };
+            Presences.Delete(block, block[0], new worktimechange());
+            Assert.Equal(new[] { true, true, false }, block.Select(a => a.supersededbywtc != null));
         }
 
         [Fact]
