@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using CSBeHereEFModel;
 using CSBeHereSrvAccess;
 using ImportExportLib;
@@ -20,6 +22,22 @@ namespace MilaLio.Tests
             public int TeamId { get; set; } = 5;
             public bool ForceTeam { get; set; }
             public bool UpdateOnly { get; set; }
+        }
+
+        public class SlowService : ICSBehereSrvConnection
+        {
+            public static int Subscribed;
+            public void Subscribe() { Thread.Sleep(100); Interlocked.Increment(ref Subscribed); }
+            public string[] GetAddins() => null;
+            public void KickAll() { }
+            public void RefreshLicence() { }
+            public DateTime? LicenseValidTo() => null;
+            public void SetLicenceProperties(string customerExternalID, string customerNote) { }
+            public Tuple<string, string> GetLicenceProperties() => null;
+            public Task<ControllerInfo[]> GetConnectedControllersAsync() => null;
+            public Task<bool> UploadOfflineAuthorizationAsync(int controllerid, bool onlyIfDifferent) => null;
+            public Task DownloadAuthLogsFromDeviceAsync(int controllerid) => null;
+            public Task OpenDoorAsync(int controllerid, int milliseconds) => null;
         }
 
         [Fact]
@@ -86,6 +104,11 @@ namespace MilaLio.Tests
             Assert.Equal("net.tcp://localhost:1/CSBeHere", errors.Single().ServerID);
             Assert.Throws<InvalidOperationException>(() => client.Connection);
             Assert.Contains("nepřipojeno", client.GetClientInfos());
+
+            // Calls that reconnect at once share one connect: one channel, subscribed once.
+            var shared = new CSBehereSrvConnection(new[] { "inprocess:" + typeof(SlowService).AssemblyQualifiedName });
+            Assert.True(Task.WhenAll(Enumerable.Range(0, 8).Select(_ => shared.Connect())).Wait(TimeSpan.FromSeconds(60)));
+            Assert.Equal((1, ClientStatEnum.AllStarted), (SlowService.Subscribed, shared.ClientStats()));
         }
     }
 }

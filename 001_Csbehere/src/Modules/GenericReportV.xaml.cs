@@ -8,14 +8,17 @@ using Csbehere.Utils;
 namespace Csbehere.Modules
 {
     /// <summary>
-    /// The chosen columns of a table, to print.
+    /// The chosen columns of a table, to print. Its own DataContext, so that its tab shows TabTitle.
     /// </summary>
-    public partial class GenericReportV : UserControlBase
+    public partial class GenericReportV : UserControlBase, INotifyPropertyChanged
     {
         public GenericReportV()
         {
             InitializeComponent();
+            DataContext = this;
         }
+
+        public event PropertyChangedEventHandler PropertyChanged;
 
         public string TabTitle => title.Text;
 
@@ -26,6 +29,7 @@ namespace Csbehere.Modules
             foreach (var c in columns)
                 grid.Columns.Add(new DataGridTextColumn { Header = c.Header, Binding = new Binding(c.Path) });
             grid.ItemsSource = items;
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(TabTitle)));
         }
 
         private void Print_Click(object sender, RoutedEventArgs e)

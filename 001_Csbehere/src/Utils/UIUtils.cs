@@ -242,12 +242,12 @@ namespace Csbehere.Utils
 namespace Csbehere.Utils.Converters
 {
     /// <summary>
-    /// The value of a dictionary (first value) under a key (second value); 0 when it has none.
+    /// The value of a dictionary (first value) under a key (second value) as text; 0 when it has none.
     /// </summary>
     public class DictionaryValueConverter : IMultiValueConverter
     {
         public object Convert(object[] values, Type targetType, object parameter, CultureInfo culture)
-            => values[0] is IDictionary d && values[1] != null && d.Contains(values[1]) ? d[values[1]] : 0;
+            => (values[0] is IDictionary d && values[1] != null && d.Contains(values[1]) ? d[values[1]] : 0).ToString();
 
         public object[] ConvertBack(object value, Type[] targetTypes, object parameter, CultureInfo culture) => throw new NotSupportedException();
     }

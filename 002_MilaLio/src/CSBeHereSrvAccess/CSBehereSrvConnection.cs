@@ -36,7 +36,7 @@ namespace CSBeHereSrvAccess
         /// <summary>
         /// Connects to every service not connected yet; a failure raises OnConnectError.
         /// </summary>
-        public Task Connect() => Task.WhenAll(servers.Where(s => s.Channel == null).Select(s => Task.Run(s.Connect)));
+        public Task Connect() => Task.WhenAll(servers.Where(s => s.Channel == null).Select(s => s.Connect()));
 
         /// <summary>
         /// The first connected service; throws when none is.
@@ -75,6 +75,7 @@ namespace CSBeHereSrvAccess
         {
             private const string InProcess = "inprocess:";
             private readonly CSBehereSrvConnection owner;
+            private Task connecting = Task.CompletedTask;
 
             public Server(CSBehereSrvConnection owner, string address)
             {
@@ -86,7 +87,16 @@ namespace CSBeHereSrvAccess
             public string LastError { get; private set; }
             public ICSBehereSrvConnection Channel { get; private set; }
 
-            public void Connect()
+            /// <summary>
+            /// Joins the connect under way, so that the service gets one channel.
+            /// </summary>
+            public Task Connect()
+            {
+                lock (this)
+                    return connecting = connecting.IsCompleted && Channel == null ? Task.Run(Open) : connecting;
+            }
+
+            private void Open()
             {
                 try
                 {
@@ -98,7 +108,7 @@ namespace CSBeHereSrvAccess
                         channel = new DuplexChannelFactory<ICSBehereSrvConnection>(new InstanceContext(this), new NetTcpBinding(SecurityMode.None), new EndpointAddress(Address)).CreateChannel();
                         var client = (IClientChannel)channel;
                         client.Open();
-                        client.Faulted += (s, e) => Lost("Spojení se službou bylo přerušeno.");
+                        client.Faulted += (s, e) => { if (Channel == channel) Lost("Spojení se službou bylo přerušeno."); };
                     }
                     channel.Subscribe();
                     Channel = channel;

@@ -85,13 +85,13 @@ namespace CSBeHereSrvAccess
 
     public class ControllerInfo
     {
-        public string name;
+        public string name { get; set; }
         /// <summary>
         /// Null when the unit is not reachable.
         /// </summary>
-        public string ip;
-        public ArduinoSdState sdstate;
-        public byte[] serialnr;
+        public string ip { get; set; }
+        public ArduinoSdState sdstate { get; set; }
+        public byte[] serialnr { get; set; }
     }
 
     public enum ClientStatEnum

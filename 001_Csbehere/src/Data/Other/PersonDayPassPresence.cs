@@ -29,7 +29,7 @@ namespace Csbehere.Data.Other
         public override RelayCommand<object> EndPresence => _endPresence ?? (_endPresence = new RelayCommand<object>(o =>
         {
             InternalShowEditDialog(true);
-        }));
+        }, o => IsRightOpen));
 
         public WeakAction PassPresenceAddedOrChanged { get; set; }
 
@@ -127,7 +127,7 @@ namespace Csbehere.Data.Other
         {
             using (var con = new CsbehereDbContext())
             {
-                if (!con.CanPersonChangePassPresenceOfOtherPerson(App.LoggedPersonId.Value, _personID))
+                if (!con.CanPersonChangePassPresenceOfOtherPerson(App.LoggedPersonId, _personID))
                 {
                     MessageBox.Show("Nemáte oprávnění pro autorizaci prezence.");
                     return;

@@ -30,15 +30,21 @@ namespace Lantavex.UI.Desktop
 
         private static void Add(FrameworkElement view, object vm)
         {
-            var d = new LayoutDocument { Content = view, Title = TitleOf(vm) };
+            var d = new LayoutDocument { Content = view };
+            Follow(d, vm);
+            Host.Documents.Add(d);
+            Host.ActiveDocument = d;
+        }
+
+        private static void Follow(LayoutDocument d, object vm)
+        {
+            d.Title = TitleOf(vm);
             if (vm is INotifyPropertyChanged npc)
                 npc.PropertyChanged += (s, e) =>
                 {
                     if (e.PropertyName == "TabTitle" && VmOf(d) == s)
                         d.Title = TitleOf(s);
                 };
-            Host.Documents.Add(d);
-            Host.ActiveDocument = d;
         }
 
         private static string TitleOf(object vm) => vm?.GetType().GetProperty("TabTitle")?.GetValue(vm) as string;
@@ -56,9 +62,11 @@ namespace Lantavex.UI.Desktop
         public static TView FindOrCreateDocument_EDC<TView, TVM>(Func<TVM> creator) where TView : FrameworkElement, new() where TVM : class
         {
             var d = Find(doc => doc.Content is TView && VmOf(doc) is TVM);
-            if (d != null)
-                return (TView)d.Content;
-            return CreateDocument_EDC<TView, TVM>(creator);
+            if (d == null)
+                return CreateDocument_EDC<TView, TVM>(creator);
+            ReplaceDocumentContent(VmOf(d), creator());
+            Csbehere.Main.MainWindow.RefreshContextButtons();
+            return (TView)d.Content;
         }
 
         public static TView CreateDocument_EDC<TView, TVM>(Func<TVM> creator) where TView : FrameworkElement, new() where TVM : class
@@ -111,7 +119,7 @@ namespace Lantavex.UI.Desktop
         {
             var d = Host.Documents.Single(doc => VmOf(doc) == oldVm);
             ((FrameworkElement)d.Content).DataContext = newVm;
-            d.Title = TitleOf(newVm);
+            Follow(d, newVm);
             (oldVm as IDisposable)?.Dispose();
         }
     }

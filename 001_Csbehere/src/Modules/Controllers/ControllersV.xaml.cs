@@ -45,6 +45,8 @@ namespace Csbehere.Modules.Controllers
         protected override void CreateContextButtons(List<ButtonData> list)
         {
             base.CreateContextButtons(list);
+            // A unit gets its serial number only from its port.
+            list.RemoveAll(b => b.Label == Properties.Labels.Novy);
             list.Add(new ButtonData { Label = "Nová jednotka z portu", Command = new RelayCommand(IdentifyNew, () => CanInsert), Drawing = (Drawing)Application.Current.FindResource("DG_New") });
             list.Add(new ButtonData { Label = "Kopie nastavení", Command = new RelayCommand(() => { if (new CloneControllerV { Owner = Application.Current.MainWindow }.Execute(SelectedItemsTyped.Single().controllerid)) RefreshData(); }, () => CanClone), Drawing = (Drawing)Application.Current.FindResource("_045_copyDrawingGroup") });
             list.Add(new ButtonData { Label = "Otevřít dveře", Command = new RelayCommand(OpenDoor, () => SelectedItems?.Count == 1), Drawing = (Drawing)Application.Current.FindResource("DG_Edit") });

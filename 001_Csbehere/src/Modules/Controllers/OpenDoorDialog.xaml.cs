@@ -12,12 +12,12 @@ namespace Csbehere.Modules.Controllers {
 		/// <summary>
 		/// Set in seconds, read in milliseconds: setting 5 makes the getter return 5000.
 		/// </summary>
-		public UInt16 OpenFor {
+		public int OpenFor {
 			get {
 				return _openFor;
 			}
 			set {
-				_openFor = (UInt16)(value * 1000);
+				_openFor = value * 1000;
 			}
 		}
 		static UInt16[] _options = new UInt16[] { 1, 2, 5, 10, 60, 300 };
@@ -29,7 +29,7 @@ namespace Csbehere.Modules.Controllers {
 		/// <summary>
 		/// Default is 2000 ms, i.e. 2 seconds.
 		/// </summary>
-		UInt16 _openFor = 2000;
+		int _openFor = 2000;
 		public OpenDoorDialog() {
 			InitializeComponent();
 		}
