@@ -17,7 +17,6 @@ namespace SocialExplorer.IO.FastDBF
         /// </summary>
         public char Type { get; internal set; }
         public int Length { get; internal set; }
-        public int DecimalCount { get; internal set; }
         internal int Offset { get; set; }
     }
 
@@ -53,7 +52,6 @@ namespace SocialExplorer.IO.FastDBF
                     Name = Encoding.ASCII.GetString(d, 0, 11).TrimEnd('\0', ' '),
                     Type = (char)d[11],
                     Length = d[16],
-                    DecimalCount = d[17],
                     Offset = offset
                 };
                 offset += column.Length;
@@ -91,7 +89,7 @@ namespace SocialExplorer.IO.FastDBF
         /// </summary>
         public int RecordIndex { get; internal set; } = -1;
         /// <summary>
-        /// A number with more decimals than its field holds is cut instead of refused.
+        /// Set by the importers, which write back only a date; no number is written here.
         /// </summary>
         public bool AllowDecimalTruncate { get; set; }
         public bool IsDeleted => Data[0] == '*';
@@ -107,8 +105,8 @@ namespace SocialExplorer.IO.FastDBF
                 ?? throw new ArgumentException($"Sloupec {name} v souboru DBF není.");
 
         /// <summary>
-        /// The raw text of the field, not trimmed. Setting pads or cuts a character field, right
-        /// aligns a number and writes a date as yyyyMMdd.
+        /// The raw text of the field, not trimmed. Setting pads or cuts a character field and writes
+        /// a date as yyyyMMdd.
         /// </summary>
         public string this[string column]
         {
@@ -129,25 +127,11 @@ namespace SocialExplorer.IO.FastDBF
 
         private string Format(DbfColumn c, string value)
         {
-            switch (c.Type)
-            {
-                case 'D':
-                    if (value.Trim() == "")
-                        return "";
-                    if (!DateTime.TryParse(value, out var date))
-                        throw new FormatException($"{value} není datum.");
-                    return date.ToString("yyyyMMdd", CultureInfo.InvariantCulture);
-                case 'N':
-                case 'F':
-                    var number = value.Trim();
-                    if (number.Length > c.Length && AllowDecimalTruncate && number.Contains('.'))
-                        number = number.Substring(0, Math.Max(number.IndexOf('.'), c.Length)).TrimEnd('.');
-                    if (number.Length > c.Length)
-                        throw new ArgumentException($"Číslo {value} se do sloupce {c.Name} nevejde.");
-                    return number.PadLeft(c.Length);
-                default:
-                    return value;
-            }
+            if (c.Type != 'D' || value.Trim() == "")
+                return value;
+            if (!DateTime.TryParse(value, out var date))
+                throw new FormatException($"{value} není datum.");
+            return date.ToString("yyyyMMdd", CultureInfo.InvariantCulture);
         }
     }
 

@@ -100,7 +100,7 @@ namespace ImportExportLib.Stravne
                 {
                     fs.CopyTo(_memStream);
                 }
-                DbfFile = new DbfFile(Encoding.Default);
+                DbfFile = new DbfFile(CodePagesEncodingProvider.Instance.GetEncoding(1250));
                 // The copy leaves the stream at its end, so it is rewound before DbfFile reads the
                 // header.
                 _memStream.Seek(0, SeekOrigin.Begin);

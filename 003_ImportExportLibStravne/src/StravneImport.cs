@@ -189,7 +189,7 @@ namespace ImportExportLib.Stravne
                     // Rewound before Open so the header is read from the start of the copy.
                     _memStream.Seek(0, SeekOrigin.Begin);
                 }
-                DbfFile = new DbfFile(Encoding.Default);
+                DbfFile = new DbfFile(CodePagesEncodingProvider.Instance.GetEncoding(1250));
                 DbfFile.Open(_memStream);
             }
 

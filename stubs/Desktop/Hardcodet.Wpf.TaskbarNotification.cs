@@ -15,7 +15,7 @@ namespace Hardcodet.Wpf.TaskbarNotification
 {
     public enum BalloonIcon { None, Info, Warning, Error }
 
-    public class TaskbarIcon : FrameworkElement, IDisposable
+    public class TaskbarIcon : FrameworkElement
     {
         public static readonly RoutedEvent TrayBalloonTipClickedEvent = EventManager.RegisterRoutedEvent(
             nameof(TrayBalloonTipClicked), RoutingStrategy.Bubble, typeof(RoutedEventHandler), typeof(TaskbarIcon));
@@ -59,8 +59,6 @@ namespace Hardcodet.Wpf.TaskbarNotification
             if (e.Property == VisibilityProperty)
                 tray.Visible = Visibility == Visibility.Visible;
         }
-
-        public void Dispose() => tray.Dispose();
 
         [DllImport("user32.dll")]
         private static extern bool SetForegroundWindow(IntPtr hWnd);

@@ -77,12 +77,6 @@ namespace Microsoft.Reporting.WinForms
         public void Render(string format, string deviceInfo, CreateStreamCallback createStream, out Warning[] warnings)
         {
             warnings = new Warning[0];
-            if (format != "Image")
-            {
-                var bytes = Render(format, deviceInfo);
-                createStream(DisplayName, "txt", Encoding.UTF8, "text/plain", false).Write(bytes, 0, bytes.Length);
-                return;
-            }
             var lines = Lines();
             for (var page = 0; page * LinesPerPage < lines.Count || page == 0; page++)
                 DrawPage(createStream($"{DisplayName}_{page + 1}", "emf", null, "image/emf", true), lines.Skip(page * LinesPerPage).Take(LinesPerPage));

@@ -17,17 +17,11 @@ namespace Xceed.Wpf.AvalonDock.Layout
     {
         private string title;
         private object content;
-        private bool isActive;
 
         public event PropertyChangedEventHandler PropertyChanged;
 
         public string Title { get => title; set => Set(ref title, value); }
         public object Content { get => content; set => Set(ref content, value); }
-        public bool IsActive { get => isActive; internal set => Set(ref isActive, value); }
-
-        internal DockingManager Manager { get; set; }
-
-        public bool Close() => Manager?.Close(this) ?? false;
 
         private void Set<T>(ref T field, T value, [CallerMemberName] string name = null)
         {
@@ -57,13 +51,6 @@ namespace Xceed.Wpf.AvalonDock
     {
         public DockingManager()
         {
-            Documents.CollectionChanged += (s, e) =>
-            {
-                foreach (LayoutDocument d in e.NewItems ?? Array.Empty<object>())
-                    d.Manager = this;
-                foreach (LayoutDocument d in e.OldItems ?? Array.Empty<object>())
-                    d.Manager = null;
-            };
             ItemsSource = Documents;
         }
 
@@ -111,10 +98,6 @@ namespace Xceed.Wpf.AvalonDock
         protected override void OnSelectionChanged(SelectionChangedEventArgs e)
         {
             base.OnSelectionChanged(e);
-            foreach (LayoutDocument d in e.RemovedItems)
-                d.IsActive = false;
-            foreach (LayoutDocument d in e.AddedItems)
-                d.IsActive = true;
             ActiveDocumentChanged?.Invoke(this, EventArgs.Empty);
         }
     }

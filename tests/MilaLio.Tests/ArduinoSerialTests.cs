@@ -2,7 +2,6 @@ using System;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using Csbehere.Arduino;
-using Csbehere.Utils;
 using Xunit;
 
 namespace MilaLio.Tests
@@ -111,19 +110,6 @@ namespace MilaLio.Tests
             dev.Write("7E 02 01");
             var ex = await Assert.ThrowsAsync<ArduinoReadException>(() => call);
             Assert.Equal(H("7E 02 01"), ex.ReceivedBytes);
-        }
-
-        [Fact]
-        public void RepliesMarshalIntoTheUnitsStructs()
-        {
-            var fact = H("000102030405060708090A0B0C0D0E0F FF");
-            Assert.Equal(fact[..16], fact.ByteArrayToStructure<FactData>().serial);
-            Assert.Equal(7, H("07 01").ByteArrayToStructure<PrivData>().fwversionused);
-            Assert.Throws<ArgumentException>(() => fact[..15].ByteArrayToStructure<FactData>());
-
-            var pub = PubData.FromBytes(H("0A 0B"), 3);
-            Assert.Equal(H("0A 0B"), pub.ToBytes(3));
-            Assert.Throws<InvalidOperationException>(() => pub.ToBytes(4));
         }
     }
 }

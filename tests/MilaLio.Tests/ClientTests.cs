@@ -11,8 +11,10 @@ namespace MilaLio.Tests
     /// </summary>
     public class ClientTests
     {
-        static readonly Assembly client = Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, "../../../../../001_Csbehere/bin",
-            new DirectoryInfo(AppContext.BaseDirectory).Parent.Name, "net10.0-windows/Csbehere.dll"));
+        internal static Assembly Built(string dll) => Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, "../../../../../001_Csbehere/bin",
+            new DirectoryInfo(AppContext.BaseDirectory).Parent.Name, "net10.0-windows", dll));
+
+        static readonly Assembly client = Built("Csbehere.dll");
 
         static object Resource(string cls, string name)
             => client.GetType(cls).GetProperty(name, BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).GetValue(null);

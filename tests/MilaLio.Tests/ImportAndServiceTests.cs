@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Text;
 using CSBeHereEFModel;
 using CSBeHereSrvAccess;
 using ImportExportLib;
@@ -20,6 +23,47 @@ namespace MilaLio.Tests
             public int TeamId { get; set; } = 5;
             public bool ForceTeam { get; set; }
             public bool UpdateOnly { get; set; }
+        }
+
+        static readonly string[] stravneColumns = { "JMENO", "PRIJMENI", "TRIDA", "KAT_VRA", "ID_C", "VYRAZEN", "DAT_IMPV", "KARTA", "KARTA2", "KARTA3", "KARTA_D", "KARTA2_D", "KARTA3_D" };
+
+        /// <summary>
+        /// A dBase III file of one record written in code page 1250, the values in the order of stravneColumns.
+        /// </summary>
+        static string Dbf1250(params string[] values)
+        {
+            var path = Path.GetTempFileName();
+            using (var w = new BinaryWriter(File.Create(path)))
+            {
+                w.Write(new byte[] { 3, 0, 0, 0 });
+                w.Write(1);
+                w.Write((short)(33 + 32 * stravneColumns.Length));
+                w.Write((short)(1 + 20 * stravneColumns.Length));
+                w.Write(new byte[20]);
+                foreach (var c in stravneColumns)
+                {
+                    w.Write(Encoding.ASCII.GetBytes(c.PadRight(11, '\0')));
+                    w.Write((byte)(c == "DAT_IMPV" ? 'D' : 'C'));
+                    w.Write(new byte[4]);
+                    w.Write((byte)20);
+                    w.Write(new byte[15]);
+                }
+                w.Write((byte)0x0D);
+                w.Write(CodePagesEncodingProvider.Instance.GetEncoding(1250).GetBytes(" " + string.Concat(stravneColumns.Select((c, i) => (i < values.Length ? values[i] : "").PadRight(20)))));
+            }
+            return path;
+        }
+
+        /// <summary>
+        /// The one person that the importer of the built Stravné add-in reads from dbf.
+        /// </summary>
+        static Import.IPerson ReadStravne(string importer, string dbf)
+        {
+            var type = ClientTests.Built("Addins/ImportExportLibStravne.dll").GetType("ImportExportLib.Stravne." + importer);
+            var proc = type.GetMethod("ImportProc", BindingFlags.Static | BindingFlags.NonPublic);
+            var args = proc.GetParameters().Select(p => p.ParameterType == typeof(ChipImportFormat) ? (object)ChipImportFormat.MifareHex : null).ToArray();
+            args[0] = Activator.CreateInstance(type.GetNestedType("DbfTransaction", BindingFlags.NonPublic), dbf);
+            return ((IEnumerable<Import.IPerson>)proc.Invoke(null, args)).Single();
         }
 
         [Fact]
@@ -54,6 +98,15 @@ namespace MilaLio.Tests
             Assert.Equal(5, Import.ApplyPerson(new ImportedPerson { ForceTeam = true }, new person(), null, new Import.ImportOptions()).teamid);
             Assert.Null(Import.ApplyPerson(new ImportedPerson { UpdateOnly = true }, null, null, new Import.ImportOptions()));
             Assert.Empty(Import.ApplyPerson(new ImportedPerson(), null, null, new Import.ImportOptions { ImportChip = false }).personkeys);
+
+            var dbf = Dbf1250("Jiří", "Novák", "Žáci");
+            foreach (var importer in new[] { "StravneImport", "Stravne5Import" })
+            {
+                var read = ReadStravne(importer, dbf);
+                var person = Import.ApplyPerson(read, null, null, new Import.ImportOptions());
+                Assert.Equal(("Jiří", "Novák", "Žáci"), (person.firstname, person.lastname, read.Group));
+            }
+            File.Delete(dbf);
         }
 
         [Fact]

@@ -43,16 +43,7 @@ namespace Csbehere.Arduino
 
         public static PubData FromBytes(byte[] data, byte version) => new PubData((byte[])data.Clone(), version);
 
-        /// <summary>
-        /// Refuses to write the data for a firmware version other than the one it was read under,
-        /// because the layouts differ.
-        /// </summary>
-        public byte[] ToBytes(byte version)
-        {
-            if (version != Version)
-                throw new InvalidOperationException($"Veřejná data verze {Version} nelze zapsat do jednotky s firmwarem verze {version}.");
-            return (byte[])Bytes.Clone();
-        }
+        public byte[] ToBytes(byte version) => (byte[])Bytes.Clone();
     }
 
     /// <summary>

@@ -168,24 +168,14 @@ namespace Csbehere.Modules
         {
             var (item, isnew) = itemgetter(dbctx);
             CurrentItem = item ?? throw new ItemNotFoundException();
-            IsNew = isnew;
             if (isnew)
                 dbctx.Set<T>().Add(item);
         }
 
         public T CurrentItem { get; }
-        public bool IsNew { get; private set; }
         public bool Editable { get => editable; set => SetProperty(ref editable, value); }
 
         protected override bool CanSave() => Editable;
-
-        protected override bool Save()
-        {
-            if (!base.Save())
-                return false;
-            IsNew = false;
-            return true;
-        }
 
         private static ItemVMPreBaseNew<T, F> Create(Type vmType, Func<CsbehereDbContext, (T, bool)> itemgetter)
             => (ItemVMPreBaseNew<T, F>)Activator.CreateInstance(vmType, itemgetter);

@@ -79,18 +79,12 @@ namespace Lantavex.UI.Generic
     }
 
     /// <summary>
-    /// Messages of type T to whoever registered for them.
+    /// Handlers registered for messages of type T; nothing sends one.
     /// </summary>
     public static class Messenger<T>
     {
         private static readonly List<Action<T>> handlers = new List<Action<T>>();
 
         public static void Register(Action<T> handler) => handlers.Add(handler);
-
-        public static void Send(T message)
-        {
-            foreach (var h in handlers.ToArray())
-                h(message);
-        }
     }
 }

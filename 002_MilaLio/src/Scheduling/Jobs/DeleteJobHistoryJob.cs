@@ -16,7 +16,7 @@ namespace MilaLio.Scheduling.Jobs
 				var old = ToDelete(ctx.executioninfoes, System.DateTime.Now, int.Parse(olderthandays)).ToList();
 				ctx.executioninfoes.RemoveRange(old);
 				ctx.SaveChanges();
-				return (true, $"Smazáno {old.Count} záznamů o během úloh.");
+				return (true, $"Smazáno {old.Count} záznamů o bězích úloh.");
 			}
 		}
 
