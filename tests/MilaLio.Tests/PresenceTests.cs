@@ -37,6 +37,7 @@ namespace MilaLio.Tests
             var block = PresenceUtils.concatenateworkandnonworkblocks(stays).Single();
             Assert.Equal(new[] { 2 }, block.innerauthenticationids);
             Assert.Same(auths[0], block.startauthentication);
+            Assert.Equal(3, PresenceUtils.concatenateworkandnonworkblocks(new[] { Stay(6, 8, Work), Stay(8, 10, Other), Stay(11, 12, Other) }).Count());
 
             var rp = PresenceUtils.roundpresence(new[] { block }, wtr).Single();
             Assert.Equal((D.AddHours(8), D.AddHours(16), PresenceMode.work), (rp.roundedfrom.Value, rp.roundedto.Value, rp.presencemode));
@@ -56,11 +57,13 @@ namespace MilaLio.Tests
         }
 
         [Fact]
-        public void RoundingLeavesNonWorkAndPausesCountOnOverTouchingWork()
+        public void RoundingLeavesNonWorkAndChangesOfActivityAndPausesCountOnOverTouchingWork()
         {
-            var wtr = new worktimerounding { roundarrival = TimeSpan.FromHours(1), createpause_after = TimeSpan.FromHours(3), createpause_length = TimeSpan.FromHours(1) };
+            var wtr = new worktimerounding { roundarrival = TimeSpan.FromHours(1), rounddeparture = TimeSpan.FromHours(1), createpause_after = TimeSpan.FromHours(3), createpause_length = TimeSpan.FromHours(1) };
             var rp = PresenceUtils.roundpresence(new[] { Stay(7.5, 9.25, Lunch) }, wtr).Single();
             Assert.Equal((D.AddHours(7.5), PresenceMode.nonwork), (rp.roundedfrom.Value, rp.presencemode));
+            Assert.Equal(new[] { (7.0, 10.25), (10.25, 14) }, PresenceUtils.roundpresence(new[] { Stay(6.5, 10.25, Work), Stay(10.25, 14.5, Other) }, wtr)
+                .Select(r => ((r.roundedfrom.Value - D).TotalHours, (r.roundedto.Value - D).TotalHours)));
 
             var work = new[] { new Interval(D.AddHours(6), D.AddHours(8)), new Interval(D.AddHours(8), D.AddHours(12)), null, new Interval(D.AddHours(13), D.AddHours(15)) };
             var r = PresenceUtils.GeneratePauses(work, i => i, wtr.createpause_after, wtr.createpause_length).ToList();
@@ -155,6 +158,14 @@ namespace MilaLio.Tests
 
             mealticketcomputations.fillmealtickes(pieces, null);
             Assert.All(pieces, p => Assert.Equal(0, p.mealtickets));
+
+            var nightshift = new List<onepresence> { Piece(22, 26, Work), Piece(26, 26.5, Lunch), Piece(26.5, 30, Work) };
+            mealticketcomputations.fillmealtickes(nightshift, 6m);
+            Assert.Equal(new int?[] { 1, 0, 0 }, nightshift.Select(p => p.mealtickets));
+
+            var shortthenlong = new List<onepresence> { Piece(6, 9, Work), Piece(24 + 6, 24 + 14, Work) };
+            mealticketcomputations.fillmealtickes(shortthenlong, 6m);
+            Assert.Equal(new int?[] { 0, 1 }, shortthenlong.Select(p => p.mealtickets));
         }
 
         [Fact]

@@ -43,7 +43,9 @@ namespace Csbehere.Utils
     {
         /// <summary>
         /// A day whose pieces of counted activity last at least mealticketafterhours earns one
-        /// meal ticket, put on its first such piece; every other piece gets 0.
+        /// meal ticket, put on its first such piece; every other piece gets 0. Pieces that follow
+        /// one another without a gap (a presence cut by its pauses) count towards the day the
+        /// first of them began.
         /// </summary>
         public static void fillmealtickes(IEnumerable<onepresence> presence, decimal? mealticketafterhours)
         {
@@ -51,7 +53,16 @@ namespace Csbehere.Utils
                 p.mealtickets = 0;
             if (mealticketafterhours == null)
                 return;
-            foreach (var day in presence.Where(p => p.from != null && p.activity != null && p.activity.presencemode.ToBeIncluded()).GroupBy(p => p.from.Value.Date))
+            var first = DateTime.MinValue;
+            DateTime? end = null;
+            DateTime dayof(onepresence p)
+            {
+                first = p.from == end ? first : p.from.Value.Date;
+                end = p.to;
+                return first;
+            }
+            foreach (var day in presence.Where(p => p.from != null).Select(p => (d: dayof(p), p))
+                .Where(x => x.p.activity != null && x.p.activity.presencemode.ToBeIncluded()).GroupBy(x => x.d, x => x.p))
                 if (day.Sum(p => (p.to ?? DateTime.Now) > p.from ? (p.to ?? DateTime.Now) - p.from.Value : TimeSpan.Zero).TotalHours >= (double)mealticketafterhours.Value)
                     day.First().mealtickets = 1;
         }

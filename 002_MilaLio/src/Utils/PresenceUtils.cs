@@ -66,20 +66,26 @@ namespace MilaLio.Utils
 
         /// <summary>
         /// Work blocks start rounded up to a multiple of wtr.roundarrival and end rounded down to a
-        /// multiple of wtr.rounddeparture; other blocks keep their times.
+        /// multiple of wtr.rounddeparture, except where another work block ends as one starts or
+        /// starts as one ends; other blocks keep their times.
         /// </summary>
         public static IEnumerable<roundedpresence> roundpresence(IEnumerable<presence> presences, worktimerounding wtr)
-            => presences.Select(p =>
+        {
+            var list = presences.ToList();
+            bool worktouching(int a, int b) => a >= 0 && b < list.Count && list[a].to == list[b].from
+                && list[a].activity?.presencemode == PresenceMode.work && list[b].activity?.presencemode == PresenceMode.work;
+            return list.Select((p, i) =>
             {
                 var mode = p.activity?.presencemode ?? PresenceMode.nonwork;
                 var work = mode == PresenceMode.work;
                 return new roundedpresence(p)
                 {
                     presencemode = mode,
-                    roundedfrom = work ? Round(p.from, wtr.roundarrival, true) : p.from,
-                    roundedto = work ? Round(p.to, wtr.rounddeparture, false) : p.to
+                    roundedfrom = work && !worktouching(i - 1, i) ? Round(p.from, wtr.roundarrival, true) : p.from,
+                    roundedto = work && !worktouching(i, i + 1) ? Round(p.to, wtr.rounddeparture, false) : p.to
                 };
             });
+        }
 
         private static DateTime? Round(DateTime? dt, TimeSpan? step, bool up)
         {
