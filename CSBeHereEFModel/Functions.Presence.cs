@@ -85,6 +85,11 @@ namespace CSBeHereEFModel
     public static class Presences
     {
         /// <summary>
+        /// The activity of the stay the authentication begins: its own, else its area's default.
+        /// </summary>
+        public static int? ActivityOf(authentication a) => a.activityid ?? a.toarea?.activityid;
+
+        /// <summary>
         /// Accepted authentications of known persons that no work-time change superseded.
         /// </summary>
         public static IQueryable<authentication> Effective(IQueryable<authentication> auths)
@@ -155,7 +160,7 @@ namespace CSBeHereEFModel
         public static List<authentication> Delete(IEnumerable<authentication> auths, authentication start, worktimechange wtc)
         {
             var later = auths.Where(a => a != start && a.requesttime >= start.requesttime).OrderBy(a => a.requesttime).ThenBy(a => a.dbwritetime).ToList();
-            var inner = later.TakeWhile(a => a.toareaid != null && (a.activityid ?? a.toarea?.activityid) == (start.activityid ?? start.toarea?.activityid) && a.persondutyid == start.persondutyid).ToList();
+            var inner = later.TakeWhile(a => a.toareaid != null && ActivityOf(a) == ActivityOf(start) && a.persondutyid == start.persondutyid).ToList();
             wtc.startdatetime = start.requesttime;
             wtc.enddatetime = later.Skip(inner.Count).FirstOrDefault()?.requesttime;
             wtc.areaid = start.toareaid;

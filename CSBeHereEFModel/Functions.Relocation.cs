@@ -56,7 +56,7 @@ namespace CSBeHereEFModel
 
         private static bool Matches(relocationrule r, authentication a)
             => (r.sourceareamode == RelocationSourceMode.any || r.sourcearea?.areaid == a.toareaid)
-                && (r.sourceactivitymode == RelocationSourceMode.any || r.sourceactivity?.activityid == (a.activityid ?? a.toarea?.activityid))
+                && (r.sourceactivitymode == RelocationSourceMode.any || r.sourceactivity?.activityid == Presences.ActivityOf(a))
                 && (r.teammode == RelocationSourceMode.any || r.team?.teamid == a.person.teamid);
     }
 }

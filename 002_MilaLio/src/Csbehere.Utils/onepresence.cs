@@ -53,16 +53,18 @@ namespace Csbehere.Utils
                 p.mealtickets = 0;
             if (mealticketafterhours == null)
                 return;
+            var counted = new List<(DateTime day, onepresence p)>();
             var first = DateTime.MinValue;
             DateTime? end = null;
-            DateTime dayof(onepresence p)
+            foreach (var p in presence.Where(p => p.from != null))
             {
-                first = p.from == end ? first : p.from.Value.Date;
+                if (p.from != end)
+                    first = p.from.Value.Date;
                 end = p.to;
-                return first;
+                if (p.activity != null && p.activity.presencemode.ToBeIncluded())
+                    counted.Add((first, p));
             }
-            foreach (var day in presence.Where(p => p.from != null).Select(p => (d: dayof(p), p))
-                .Where(x => x.p.activity != null && x.p.activity.presencemode.ToBeIncluded()).GroupBy(x => x.d, x => x.p))
+            foreach (var day in counted.GroupBy(x => x.day, x => x.p))
                 if (day.Sum(p => (p.to ?? DateTime.Now) > p.from ? (p.to ?? DateTime.Now) - p.from.Value : TimeSpan.Zero).TotalHours >= (double)mealticketafterhours.Value)
                     day.First().mealtickets = 1;
         }
