@@ -110,6 +110,12 @@ namespace MilaLio.Tests
             dev.Write("7E 02 01");
             var ex = await Assert.ThrowsAsync<ArduinoReadException>(() => call);
             Assert.Equal(H("7E 02 01"), ex.ReceivedBytes);
+
+            // The timed-out read takes no byte of the next call's reply.
+            call = ard.CallFunction(ArduinoSerial.FUN_GETPRIVEEPROM, null, 1000);
+            dev.ReadFrame();
+            dev.Write("02 01 21 AA 03");
+            Assert.Equal(H("AA"), await call);
         }
     }
 }

@@ -111,6 +111,8 @@ namespace Csbehere.AddInAccess
                 // allowed in those cases.
                 return new[] { "Nelze načíst seznam addinů ze serveru: " + e.Message };
             }
+            // A second call starts the list afresh.
+            loadedAddins.Clear();
 
             if (!Directory.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Addins")))
             {

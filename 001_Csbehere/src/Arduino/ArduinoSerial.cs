@@ -153,8 +153,8 @@ namespace Csbehere.Arduino
         }
 
         /// <summary>
-        /// On timeout the pending read is not cancelled; it stays attached to the port and may
-        /// still consume bytes later.
+        /// On timeout the port is closed and opened again, which ends the pending read, so it
+        /// cannot consume bytes of a later reply.
         /// </summary>
         private async Task<byte[]> readwtimeout(int millis)
         {
@@ -162,6 +162,8 @@ namespace Csbehere.Arduino
             var readt = read(allbytes);
             if (await Task.WhenAny(readt, Task.Delay(millis)) == readt)
                 return await readt;
+            sp.Close();
+            sp.Open();
             throw new ArduinoReadException("Timeout!", allbytes.ToArray());
         }
 

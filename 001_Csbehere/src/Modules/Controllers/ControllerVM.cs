@@ -174,15 +174,15 @@ namespace Csbehere.Modules.Controllers {
 					var ts = UnlockedFor;
 					if (ts.Days > 0) {
 						ts = TimeSpan.FromHours(Math.Round(UnlockedFor.TotalHours));
-						return string.Format("{0:d}d {1:d}h", UnlockedFor.Days, ts.Hours);
+						return string.Format("{0:d}d {1:d}h", ts.Days, ts.Hours);
 					}
 					if (ts.Hours > 0) {
 						ts = TimeSpan.FromMinutes(Math.Round(UnlockedFor.TotalMinutes));
-						return string.Format("{0:d}h {1:d}m", UnlockedFor.Hours, ts.Minutes);
+						return string.Format("{0:d}h {1:d}m", (int)ts.TotalHours, ts.Minutes);
 					}
 					if (ts.Minutes > 0) {
 						ts = TimeSpan.FromSeconds(Math.Round(UnlockedFor.TotalSeconds));
-						return string.Format("{0:d}m {1:d}s", UnlockedFor.Minutes, ts.Seconds);
+						return string.Format("{0:d}m {1:d}s", (int)ts.TotalMinutes, ts.Seconds);
 					}
 					return string.Format("{0:d}s", UnlockedFor.Seconds);
 				}
@@ -191,8 +191,8 @@ namespace Csbehere.Modules.Controllers {
 		
 		public ObservableCollection<DoorOpenInfo> DoorStates {
 			get {
-				// Records arrive newest first, and the fold below depends on that order.
-				IQueryable<controllerdoorstate> iq = dbctx.controllerdoorstates.Where(ds => ds.controllerid == CurrentItem.controllerid).OrderByDescending(cl => cl.hwwritetime);
+				// Records arrive oldest first, and the fold below depends on that order.
+				IQueryable<controllerdoorstate> iq = dbctx.controllerdoorstates.Where(ds => ds.controllerid == CurrentItem.controllerid).OrderBy(cl => cl.hwwritetime);
 				if (DisplayFrom.HasValue) {
 					var fromDate = DisplayFrom.Value.Date;
 					// TruncateTime compares calendar days in the database, so each bound includes
@@ -203,16 +203,16 @@ namespace Csbehere.Modules.Controllers {
 					var toDate = DisplayTo.Value.Date;
 					iq = iq.Where(ds => DbFunctions.TruncateTime(ds.hwwritetime) <= toDate);
 				}
-				// An Open record starts a new entry. A Closed record sets ClosedAt on the last
-				// entry added, but only if it is still unset; a Closed seen before any Open is
-				// dropped. Other states are ignored.
+				// An Open record starts a new entry at the top, so the list shows the newest first.
+				// A Closed record sets ClosedAt on the last entry added, but only if it is still
+				// unset; a Closed seen before any Open is dropped. Other states are ignored.
 				return iq.ToList().Aggregate(new ObservableCollection<DoorOpenInfo>(), (list, item) => {
 					if (item.doorstate == DoorState.Open) {
-						list.Add(new DoorOpenInfo() {
+						list.Insert(0, new DoorOpenInfo() {
 							OpenAt = item.hwwritetime
 						});
 					} else if (item.doorstate == DoorState.Closed) {
-						var last = list.LastOrDefault();
+						var last = list.FirstOrDefault();
 						if (last != null) {
 							if (!last.ClosedAt.HasValue) {
 								last.ClosedAt = item.hwwritetime;

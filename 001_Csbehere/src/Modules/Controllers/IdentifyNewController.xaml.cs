@@ -24,7 +24,8 @@ namespace Csbehere.Modules.Controllers {
 				// them before the searcher is disposed; the projection below runs later over that
 				// list.
 				using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_PnPEntity WHERE ClassGuid=\"{4d36e978-e325-11ce-bfc1-08002be10318}\"")) {
-					var ports = searcher.Get().Cast<ManagementBaseObject>().ToList();
+					using var found = searcher.Get();
+					var ports = found.Cast<ManagementBaseObject>().ToList();
 
 					// Item1 is the display name and Item2 the COM name from the last parentheses,
 					// e.g. "USB Serial (COM3)" gives "COM3".

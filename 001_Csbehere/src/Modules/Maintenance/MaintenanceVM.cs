@@ -256,14 +256,20 @@ namespace Csbehere.Modules.Maintenance
 
 
         /// <summary>
-        /// async void, because it is started from the constructor and the F5 command. Any exception
-        /// thrown after the await goes to the dispatcher instead of to a caller.
+        /// async void, because it is started from the constructor and the F5 command, so a failed
+        /// load is shown here; there is no caller to take it.
         /// </summary>
         async void Refresh()
         {
             _isRefreshing = true;
-            // The flag is not reset if loading throws, which leaves the refresh button disabled.
-            await LoadActiveControllers();
+            try
+            {
+                await LoadActiveControllers();
+            }
+            catch (Exception e)
+            {
+                MessageBox.Show(e.Message, "Načtení řídicích jednotek se nezdařilo");
+            }
             _isRefreshing = false;
             // The collection is replaced by assignment, so the command buttons have to be told to
             // re-check whether they can run.

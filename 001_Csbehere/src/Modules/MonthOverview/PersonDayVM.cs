@@ -123,7 +123,8 @@ namespace Csbehere.Modules.MonthOverview
                     if (found.PersonPresence.IsOpen)
                     {
                         //Je to jasné, už tam je otevřená prezence
-                        intrv = null;
+                        MessageBox.Show("Nelze vložit před neukončenou prezenci.");
+                        return;
                     }
 
                     from = found.IntervalInDay.To;

@@ -91,7 +91,7 @@ namespace Csbehere.Modules.PodkladyKeMzdam
 			// The period runs from the first of the chosen month to the first of the following
 			// month.
 			var enddate = DisplayDate.AddMonths(1);
-			var db = new CsbehereDbContext();
+			using var db = new CsbehereDbContext();
 			var aFuture = db.activities.Future();
 			var computer = new PresenceComputer(db, startdate, enddate, CheckedPeople.Select(p => p.personid).ToArray());
 			var personshifts = computer.personshifts;

@@ -187,16 +187,16 @@ namespace Csbehere.Modules.VykazPrace
                     new datefromtoandactivity() { date = day.Date };
 
                 // One row per calendar day from the first to the last day of the month. Days with
-                // no entry get an empty row built by createdtafa, so the report has no gaps. The
-                // key uses from.Value, so every entry reaching here needs a start time.
+                // no entry get an empty row built by createdtafa, so the report has no gaps. An
+                // entry with no start time counts to the day of its end.
                 var ftaafromatts = MilaLio.Utils.PresenceUtils.addmissingdays<onepresence, datefromtoandactivity>(
                     ftaa,
-                    fta => fta.from.Value.Date,
+                    fta => (fta.from ?? fta.to).Value.Date,
                     DisplayDate,
                     enddate.AddDays(-1),
                     fta => new datefromtoandactivity()
                     {
-                        date = fta.from.Value.Date,
+                        date = (fta.from ?? fta.to).Value.Date,
                         from = fta.from,
                         to = fta.to,
                         activity = fta.activity,
@@ -306,8 +306,8 @@ namespace Csbehere.Modules.VykazPrace
 
         void ZobrazReport(ReportViewer rv)
         {
-            // Needs a selected duty; SelectedDuty is null when the person has several duties and
-            // none has been picked.
+            // Needs a selected duty; the command cannot run while the person has several duties
+            // and none has been picked.
             SetupReportFor(rv.LocalReport, SelectedDuty.persondutyid, out var authorizationsmissing);
             rv.RefreshReport();
             if (authorizationsmissing.Any())
@@ -325,7 +325,7 @@ namespace Csbehere.Modules.VykazPrace
             get
             {
                 if (_zobrazit == null)
-                    _zobrazit = new RelayCommand<ReportViewer>(ZobrazReport);
+                    _zobrazit = new RelayCommand<ReportViewer>(ZobrazReport, rv => SelectedDuty != null);
                 return _zobrazit;
             }
         }
@@ -387,14 +387,14 @@ namespace Csbehere.Modules.VykazPrace
                         metafiles.Enqueue(new Metafile(stream));
                         stream.Close();
                     }
-                    var printdoc = new PrintDocument();
+                    using var printdoc = new PrintDocument();
                     printdoc.PrinterSettings = pd.PrinterSettings;
                     printdoc.DocumentName = Properties.Labels.VykazPrace + " " + pds.person.firstnamelastname + " - " + pds.name;
                     // Each PrintPage event consumes the next page from the queue. HasMorePages
                     // stays true while pages remain, so one PrintDocument prints the whole report.
                     printdoc.PrintPage += (sender, ev) =>
                     {
-                        var mf = metafiles.Dequeue();
+                        using var mf = metafiles.Dequeue();
                         // The rectangle is shifted by the hard margins so the full page image
                         // lines up with the physical page rather than the printable area.
                         var destRect = new Rectangle(
@@ -424,7 +424,7 @@ namespace Csbehere.Modules.VykazPrace
                 var ss = ctx.smtpsettings.Single();
                 // One SMTP client is shared by all messages. The stored password bytes are decoded
                 // as UTF-16.
-                SmtpClient client = new SmtpClient()
+                using SmtpClient client = new SmtpClient()
                 {
                     Host = ss.host,
                     Port = ss.port,
@@ -446,7 +446,7 @@ namespace Csbehere.Modules.VykazPrace
                     // same PDF.
                     foreach (var pm in pds.person.personmails.Where(pm => pm.vykazprace))
                     {
-                        MailMessage mail = new MailMessage(new MailAddress(ss.senderemail, ss.sendername), new MailAddress(pm.mail));
+                        using MailMessage mail = new MailMessage(new MailAddress(ss.senderemail, ss.sendername), new MailAddress(pm.mail));
                         mail.Subject = Properties.Labels.VykazPrace;
                         mail.Body = Properties.Labels.VykazPrace;
                         // Every attachment wraps its own stream over the shared byte array, so

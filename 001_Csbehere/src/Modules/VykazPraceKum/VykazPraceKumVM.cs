@@ -223,7 +223,7 @@ namespace Csbehere.Modules.VykazPraceKum
 		void ZobrazReport(ReportViewer rv)
 		{
 			List<onepresence> authorizationsmissing;
-			// SelectedDuty must not be null here, or this throws.
+			// The command cannot run without a selected duty.
 			SetupReportFor(rv.LocalReport, SelectedDuty.persondutyid, out authorizationsmissing);
 			rv.RefreshReport();
 			if (authorizationsmissing.Any())
@@ -234,7 +234,7 @@ namespace Csbehere.Modules.VykazPraceKum
 		}
 
 		ICommand _zobrazit;
-		public ICommand Zobrazit { get { return _zobrazit ?? (_zobrazit = new RelayCommand<ReportViewer>(ZobrazReport)); } }
+		public ICommand Zobrazit { get { return _zobrazit ?? (_zobrazit = new RelayCommand<ReportViewer>(ZobrazReport, rv => SelectedDuty != null)); } }
 
 		public VykazPraceKumVM()
 		{
@@ -293,12 +293,12 @@ namespace Csbehere.Modules.VykazPraceKum
 					// Position must be reset to 0 before the stream is read, because rendering
 					// leaves it at the end.
 					foreach (var stream in m_streams) { stream.Position = 0; metafiles.Enqueue(new Metafile(stream)); stream.Close(); }
-					var pd = new PrintDocument();
+					using var pd = new PrintDocument();
 					pd.PrinterSettings = printDialog.PrinterSettings;
 					pd.DocumentName = Csbehere.Properties.Labels.VykazPrace + " " + item.person.firstnamelastname + " - " + item.name;
 					pd.PrintPage += (sender, ev) =>
 					{
-						var metafile = metafiles.Dequeue();
+						using var metafile = metafiles.Dequeue();
 						// Shifting by the hard margins makes the page image start at the physical
 						// paper edge rather than the printable-area origin.
 						System.Drawing.Rectangle adjustedRect = new System.Drawing.Rectangle(
@@ -327,7 +327,7 @@ namespace Csbehere.Modules.VykazPraceKum
 				AppBusyManager.SetBusyState();
 				var rep = CreateReport();
 				var smtpsetting = ctx.smtpsettings.Single();
-				var emailclient = new System.Net.Mail.SmtpClient
+				using var emailclient = new System.Net.Mail.SmtpClient
 				{
 					Host = smtpsetting.host,
 					Port = smtpsetting.port,
@@ -346,7 +346,7 @@ namespace Csbehere.Modules.VykazPraceKum
 					// bytes.
 					foreach (var email in item.person.personmails.Where(pm => pm.vykazprace))
 					{
-						var message = new System.Net.Mail.MailMessage(
+						using var message = new System.Net.Mail.MailMessage(
 								new System.Net.Mail.MailAddress(smtpsetting.senderemail, smtpsetting.sendername),
 								new System.Net.Mail.MailAddress(email.mail));
 						message.Subject = Csbehere.Properties.Labels.VykazPrace;

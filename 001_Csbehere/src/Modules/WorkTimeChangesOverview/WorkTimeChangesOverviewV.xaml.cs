@@ -86,6 +86,7 @@ namespace Csbehere.Modules.WorkTimeChangesOverview
         /// </summary>
         protected override void FillItems()
         {
+            _ctx?.Dispose();
             _ctx = new CsbehereDbContext();
             // The end date is inclusive: with EndDate 10 March, changes made up to just before 11
             // March 00:00 are shown.
