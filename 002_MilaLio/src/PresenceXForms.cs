@@ -52,7 +52,7 @@ namespace MilaLio
 			{
 				// Applies only when a next area is set and the stay is open-ended or ends on a
 				// later date than it started.
-				if (p.nextareaid.HasValue && (!p.from.HasValue || p.to.Value.Date != p.from.Value.Date))
+				if (p.nextareaid.HasValue && (!p.to.HasValue || p.to.Value.Date != p.from?.Date))
 				{
 					p.activity = toactivity;
 					xformed = new[] { p };

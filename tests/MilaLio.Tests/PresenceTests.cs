@@ -78,6 +78,7 @@ namespace MilaLio.Tests
 
             Assert.Same(Other, PresenceXForms.xformactivities_all(Stay(22, 30, Work), new[] { xf }).Single().activity);
             Assert.Same(Work, PresenceXForms.xformactivities_all(Stay(8, 16, Work), new[] { xf }).Single().activity);
+            Assert.Same(Other, PresenceXForms.xformactivities_all(new presence { personid = 1, from = D.AddHours(22), activity = Work, nextareaid = 1 }, new[] { xf }).Single().activity);
         }
 
         [Fact]

@@ -222,7 +222,7 @@ namespace MilaLio.Modules
         {
             // Drops milliseconds so the time has whole-second precision; 12:00:05.730 becomes
             // 12:00:05.
-            DateTime timesecondprecision = currentDateTime.AddMilliseconds(-currentDateTime.Millisecond);
+            DateTime timesecondprecision = currentDateTime.AddTicks(-(currentDateTime.Ticks % TimeSpan.TicksPerSecond));
             if (timesecondprecision.Millisecond != 0)
                 throw new System.Exception("creating time without milliseconds failed");
             

@@ -88,14 +88,16 @@ namespace MilaLio.Scheduling
 					var smtp = ctx.smtpsettings.SingleOrDefault();
 					if (smtp != null)
 					{
-						var smtpclient = smtp.CreateClient();
 						var tasks = new System.Collections.Generic.List<Task>();
 						foreach (var ge in ctx.globalemails.Where(ge => ge.notifyfailedjobs == true))
 						{
 							var email = smtp.GetMessage(ge.email);
 							email.Subject = subj;
 							email.Body = body;
-							tasks.Add(smtpclient.SendMailAsync(email));
+							// A client sends one message at a time, so each recipient gets its own;
+							// both are released when the send is over.
+							var smtpclient = smtp.CreateClient();
+							tasks.Add(smtpclient.SendMailAsync(email).ContinueWith(t => { smtpclient.Dispose(); email.Dispose(); return t; }).Unwrap());
 
 						}
 						// Blocks until every recipient's send finishes; one failed send makes this
