@@ -112,38 +112,7 @@ namespace Csbehere.Modules.MonthOverview
                 }
             }
 
-            var intrv = default(Interval);
-            if (Presence != null && Presence.Count > 0) // není potřeba odchytávat null - když je false, pak potom to druhé nemusí být testováno
-            {
-                var passpr = Presence.Where(p => p.IntervalInDay.To < cd);
-                DateTime from;
-                if (passpr.Count() > 0)
-                {
-                    var found = passpr.Aggregate((i1, i2) => i1.IntervalInDay.To > i2.IntervalInDay.To ? i1 : i2);
-                    if (found.PersonPresence.IsOpen)
-                    {
-                        //Je to jasné, už tam je otevřená prezence
-                        MessageBox.Show("Nelze vložit před neukončenou prezenci.");
-                        return;
-                    }
-
-                    from = found.IntervalInDay.To;
-                }
-                else
-                {
-                    from = Day.From;
-                }
-
-                var futurePr = Presence.Where(p => p.IntervalInDay.From > cd);
-                var to = futurePr.Count() == 0 ? DateTime.Now : futurePr.Min(p => p.IntervalInDay.From).AddSeconds(-1);
-                intrv = new Interval(from, to);
-            }
-            else
-            {
-                var from = Day.From;
-                var to = Day.To.Min(DateTime.Now);
-                intrv = new Interval(from, to);
-            }
+            var intrv = findDefaultInterval(cd);
 
             if (intrv == null)
             {
