@@ -1,29 +1,24 @@
 namespace CSBeHereEFModel
 {
     /// <summary>
-    /// How activity lengths are shown in the reports; the Czech names are the same values.
+    /// How activity lengths are shown in the reports.
     /// </summary>
     public enum ActivityLengthMode
     {
         Days,
         Hours,
-        Show_Both,
-        Dny = Days,
-        Hodiny = Hours,
-        DnyAHodiny = Show_Both
+        Show_Both
     }
 
     /// <summary>
-    /// When a rounding's activity transformation applies. Horecaline is the older name of
-    /// WorkSchedule.
+    /// When a rounding's activity transformation applies.
     /// </summary>
     public enum ActivityXFormCondition
     {
         NONE,
         OverMidnight,
         WorkSchedule,
-        Holiday,
-        Horecaline = WorkSchedule
+        Holiday
     }
 
     public enum DoorState

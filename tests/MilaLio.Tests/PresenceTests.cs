@@ -85,7 +85,7 @@ namespace MilaLio.Tests
         public void WorkScheduleAndHolidayCutTheStayAtTheirBounds()
         {
             var shifts = new[] { new computeshiftinstances_Result { weekscheduleid = 4, mindatetimefrom = D.AddHours(8), maxdatetimeto = D.AddHours(16) } }.ToLookup(s => s.weekscheduleid);
-            var schedule = PresenceXForms.CreateGlobalTransformer(new activityxform { condition = ActivityXFormCondition.Horecaline, weekscheduleid = 4, fromactivity = Work, toactivity = Other }, shifts, null);
+            var schedule = PresenceXForms.CreateGlobalTransformer(new activityxform { condition = ActivityXFormCondition.WorkSchedule, weekscheduleid = 4, fromactivity = Work, toactivity = Other }, shifts, null);
 
             var pieces = PresenceXForms.xformactivities_all(Stay(6, 18, Work), new[] { schedule }).ToList();
             Assert.Equal(new[] { (6.0, 8.0, Work), (8, 16, Other), (16, 18, Work) }, pieces.Select(p => ((p.from.Value - D).TotalHours, (p.to.Value - D).TotalHours, p.activity)));

@@ -49,9 +49,9 @@ namespace Csbehere.Modules.WorkTimeRoundings
 
 		/// <summary>
 		/// A rule needs both activities and a condition other than NONE. A week schedule is
-		/// required only for the Horecaline condition.
+		/// required only for the WorkSchedule condition.
 		/// </summary>
-		public bool SelectionOK => ActivityXForm.fromactivity != null && ActivityXForm.condition != ActivityXFormCondition.NONE && ActivityXForm.toactivity != null && (ActivityXForm.condition != ActivityXFormCondition.Horecaline || ActivityXForm.weekschedule != null);
+		public bool SelectionOK => ActivityXForm.fromactivity != null && ActivityXForm.condition != ActivityXFormCondition.NONE && ActivityXForm.toactivity != null && (ActivityXForm.condition != ActivityXFormCondition.WorkSchedule || ActivityXForm.weekschedule != null);
 
 		public event PropertyChangedEventHandler PropertyChanged;
 	}
