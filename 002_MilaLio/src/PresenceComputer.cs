@@ -27,7 +27,7 @@ namespace MilaLio
         /// <summary>
         /// The end is exclusive, so a start of 1 March and an enddateplus1 of 8 March give 7 days.
         /// </summary>
-        public int daycount { get { return (int)(enddateplus1 - startdate).Days; } }
+        public int daycount { get { return (enddateplus1 - startdate).Days; } }
 
         public readonly List<blockpresence_etc> blockpresences;
         public readonly ILookup<person, blockpresence_etc> blockpresenceslook;

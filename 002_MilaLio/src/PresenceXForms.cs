@@ -84,17 +84,17 @@ namespace MilaLio
 				{
 					// A presence lying wholly inside one shift is relabelled and needs no further
 					// cutting.
-					if (sd(start, end))
+					if (liesinshift(start, end))
 						break; // presence je cela v intervalu
-					if (se(start, out var r))
+					if (cutatshiftstart(start, out var r))
 						yield return r; // presence zacina v odpoledni dobe
-					if (sf(end, out var q)) // presence konci v odpoledni dobe
+					if (cutatshiftend(end, out var q)) // presence konci v odpoledni dobe
 						yield return q;
 				}
 				// The remaining tail is always yielded last, after any pieces cut off before it.
 				yield return p;
 
-				bool sd(DateTime start, DateTime end)
+				bool liesinshift(DateTime start, DateTime end)
 				{
 					if (p.from != null && p.from >= start && p.to != null && p.to <= end)
 					{
@@ -103,7 +103,7 @@ namespace MilaLio
 					}
 					return false;
 				}
-				bool se(DateTime dt, out presence cuttedoff)
+				bool cutatshiftstart(DateTime dt, out presence cuttedoff)
 				{
 					//neorezovat prezence start před polnocí kdy zacina odpolední doba
 					//pokud nebyla ještě ukončena
@@ -125,7 +125,7 @@ namespace MilaLio
 					p.activity = toactivity;
 					return true;
 				}
-				bool sf(DateTime dt, out presence cuttedoff)
+				bool cutatshiftend(DateTime dt, out presence cuttedoff)
 				{
 					//neorezávat datum konce presence, pokud nabyla už ukončena a konec bude až v budoucnosti
 					if (dt >= DateTime.Now && p.to == null)
@@ -188,7 +188,7 @@ namespace MilaLio
 				else
 					remaining.Add(xform);
 			return resolved != null
-				? resolved.SelectMany(i => (i as presence).xformactivities_all(remaining))
+				? resolved.SelectMany(i => i.xformactivities_all(remaining))
 				: new[] { p };
 		}
 		/// <summary>
@@ -212,7 +212,7 @@ namespace MilaLio
 					resolved = x;
 			}
 			return resolved != null
-				? resolved.SelectMany(i => (i as presence).xformactivities_ordered(remaining))
+				? resolved.SelectMany(i => i.xformactivities_ordered(remaining))
 				: new[] { p };
 		}
 	}

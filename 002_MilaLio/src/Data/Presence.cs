@@ -111,7 +111,7 @@ namespace MilaLio.Data
         }
     }
 
-    public class PersonAndPersence
+    public class PersonAndPresence
     {
         public person Person { get; set; }
         public List<PersonPresence> Presence { get; set; }
