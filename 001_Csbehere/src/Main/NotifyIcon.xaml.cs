@@ -25,12 +25,12 @@ namespace Csbehere.Main
         /// Created on first read of Instance; the constructor is private, so every use goes through
         /// this one object and its single tray icon.
         /// </summary>
-        static NotifyIcon _intance;
+        static NotifyIcon _instance;
         public static NotifyIcon Instance
         {
             get
             {
-                return _intance ?? (_intance = new NotifyIcon());
+                return _instance ?? (_instance = new NotifyIcon());
             }
         }
 
@@ -66,7 +66,7 @@ namespace Csbehere.Main
         {
             InitializeComponent();
 
-            if (_intance != null)
+            if (_instance != null)
             {
                 throw new InvalidOperationException("An instance already exists");
             }
@@ -310,7 +310,7 @@ namespace Csbehere.Main
             Application.Current.Shutdown();
         }
 
-        private void MenuItem_Click_1(object sender, RoutedEventArgs e)
+        private void ConnectionStatistics_Click(object sender, RoutedEventArgs e)
         {
             // DefaultDesktopOnly shows the box on the default desktop without an owner window of
             // this application.

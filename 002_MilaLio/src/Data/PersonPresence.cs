@@ -61,7 +61,7 @@ namespace MilaLio.Data
         /// Who may change the person's presences may edit it; the person only while it is not
         /// authorized and when allowed to edit their own.
         /// </summary>
-        public bool CanByEditedBy(int? loggedPersonId)
+        public bool CanBeEditedBy(int? loggedPersonId)
         {
             using (var ctx = new CsbehereDbContext())
                 return ctx.CanPersonChangePassPresenceOfOtherPerson(loggedPersonId, Presence.personid)

@@ -85,7 +85,7 @@ namespace Csbehere.Data.Other
                 MessageBox.Show("Vybraná prezence je vypočtená, nelze ji tedy smazat.");
                 return;
             }
-            if (!PersonPresence.CanByEditedBy(App.LoggedPersonId))
+            if (!PersonPresence.CanBeEditedBy(App.LoggedPersonId))
             {
                 MessageBox.Show("Chybí oprávnění ke smazání prezence.");
                 return;
@@ -116,7 +116,7 @@ namespace Csbehere.Data.Other
 
         /// <summary>
         /// Always true. Permissions are checked when each action runs, through CanEdit,
-        /// CanByEditedBy and CanPersonChangePassPresenceOfOtherPerson.
+        /// CanBeEditedBy and CanPersonChangePassPresenceOfOtherPerson.
         /// </summary>
         protected override bool hasRights()
         {
