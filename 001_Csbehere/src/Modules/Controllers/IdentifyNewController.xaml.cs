@@ -30,7 +30,7 @@ namespace Csbehere.Modules.Controllers {
 					// Item1 is the display name and Item2 the COM name from the last parentheses,
 					// e.g. "USB Serial (COM3)" gives "COM3".
 					var r = new Regex(".*[(](COM[0-9]+)[)]");
-					return from p in ports select Tuple.Create<string, string>(p["Name"].ToString(), r.Match(p["Name"].ToString()).Groups[1].Value);
+					return from p in ports select Tuple.Create(p["Name"].ToString(), r.Match(p["Name"].ToString()).Groups[1].Value);
 				}
 			}
 		}
@@ -64,37 +64,37 @@ namespace Csbehere.Modules.Controllers {
 			}
 			using (ard)
 			using (var wait = new WaitForResponseDialog() { Owner = Csbehere.Main.MainWindow.Instance, Title = title }) {
-				wait.StartWait(30 * 1000);
+				wait.StartWait(Arduino.ArduinoSerial.DefaultTimeout);
 				wait.Show();
 				// Optional pause before the call; GetVersion passes this in.
 				if (waitAfterConnectingMS > 0) {
 					await Task.Delay(waitAfterConnectingMS);
 				}
-				var resp = await ard.CallFunction(fun, data, 30 * 1000);
+				var resp = await ard.CallFunction(fun, data, Arduino.ArduinoSerial.DefaultTimeout);
 				wait.StopWait();
 				return resp;
 			}
 		}
 
 		async public Task<byte[]> GetSerial() {
-			var resp = await InternalCallArduino("Získávání sériového čísla", 34, 0);
+			var resp = await InternalCallArduino("Získávání sériového čísla", Arduino.ArduinoSerial.FUN_GETFACTEEPROM, 0);
 			return resp.ByteArrayToStructure<Arduino.FactData>().serial;
 		}
 		async public Task<byte> GetVersion(int waitAfterConnectingMS) {
-			var resp = await InternalCallArduino("Získávání verze FW", 33, waitAfterConnectingMS);
+			var resp = await InternalCallArduino("Získávání verze FW", Arduino.ArduinoSerial.FUN_GETPRIVEEPROM, waitAfterConnectingMS);
 			return resp.ByteArrayToStructure<Arduino.PrivData>().fwversionused;
 		}
 		async public Task<Arduino.PubData> GetPubData(byte version) {
-			var resp = await InternalCallArduino("Získávání veřejných dat", 36, 0);
+			var resp = await InternalCallArduino("Získávání veřejných dat", Arduino.ArduinoSerial.FUN_GETPUBEEPROM, 0);
 			return Arduino.PubData.FromBytes(resp, version);
 		}
 		async public Task SetPubData(Arduino.PubData data, byte version) {
 			var d = data.ToBytes(version);
-			await InternalCallArduino("Zápis veřejných dat", 37, 0, d);
+			await InternalCallArduino("Zápis veřejných dat", Arduino.ArduinoSerial.FUN_SETPUBEEPROM, 0, d);
 		}
 		async public Task SendUDP(byte udpfun, IEnumerable<byte> data) {
 			// The payload is the UDP function byte followed by the data.
-			await InternalCallArduino("Zasílám UDP", 38, 0, new byte[] { udpfun }.Concat(data).ToArray());
+			await InternalCallArduino("Zasílám UDP", Arduino.ArduinoSerial.FUN_SENDUDP, 0, new byte[] { udpfun }.Concat(data).ToArray());
 		}
 		public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
 	}
