@@ -249,15 +249,11 @@ namespace Csbehere.Modules.Controllers {
 		/// Each range defaults to the span from one month back through today, inclusive.
 		/// </summary>
 		public ControllerVM() {
-			var today = DateTime.Now;
-			_displayResetsFrom = today.Date.AddMonths(-1);
-			today = DateTime.Now;
-			_displayResetsTo = today.Date;
-			today = DateTime.Now;
-			_displayFrom = today.Date.AddMonths(-1);
+			_displayResetsFrom = DateTime.Now.Date.AddMonths(-1);
+			_displayResetsTo = DateTime.Now.Date;
+			_displayFrom = DateTime.Now.Date.AddMonths(-1);
 			_displayTo = DateTime.Now.Date;
-			today = DateTime.Now;
-			_displayLogsFrom = today.Date.AddMonths(-1);
+			_displayLogsFrom = DateTime.Now.Date.AddMonths(-1);
 			_displayLogsTo = DateTime.Now.Date;
 		}
 		public IEnumerable<controllerwakeup> DeviceResets {
@@ -271,8 +267,7 @@ namespace Csbehere.Modules.Controllers {
 					var toDate = DisplayResetsTo.Value.Date;
 					iq = iq.Where(cw => DbFunctions.TruncateTime(cw.dt) <= toDate);
 				}
-				var list = iq.OrderByDescending(cw => cw.dt);
-				return list.ToList();
+				return iq.OrderByDescending(cw => cw.dt).ToList();
 			}
 		}
 		public PubDataVM Data { get; private set; }

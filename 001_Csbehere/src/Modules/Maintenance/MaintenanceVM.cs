@@ -200,12 +200,12 @@ namespace Csbehere.Modules.Maintenance
                                     if (tasks.Any(r => r.IsFaulted))
                                     {
                                         msg.AppendLine($"{tasks.Count(r => r.IsFaulted)} zařízení se nezdařilo aktualizovat");
-                                        foreach (var uploadsWhere in uploads.Where(r => r.Item2.IsFaulted))
+                                        foreach (var failed in uploads.Where(r => r.Item2.IsFaulted))
                                         {
-                                            var cName = uploadsWhere.Item1.Controller?.name ?? throw new Exception("controller not found?!");
-                                            var eInfo = uploadsWhere.Item2.Exception == null
+                                            var cName = failed.Item1.Controller?.name ?? throw new Exception("controller not found?!");
+                                            var eInfo = failed.Item2.Exception == null
                                                 ? "neznama chyba"
-                                                : string.Join(", ", uploadsWhere.Item2.Exception.InnerExceptions.Select(ie => ie.Message));
+                                                : string.Join(", ", failed.Item2.Exception.InnerExceptions.Select(ie => ie.Message));
                                             msg.AppendLine(cName + ": " + eInfo);
                                         }
                                     }

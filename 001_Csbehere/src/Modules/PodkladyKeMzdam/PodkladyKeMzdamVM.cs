@@ -94,7 +94,6 @@ namespace Csbehere.Modules.PodkladyKeMzdam
 			using var db = new CsbehereDbContext();
 			var aFuture = db.activities.Future();
 			var computer = new PresenceComputer(db, startdate, enddate, CheckedPeople.Select(p => p.personid).ToArray());
-			var personshifts = computer.personshifts;
 
 			var enrichedpresence = computer.computeenrichedcombinedpresence().ToList();
 			// Meal tickets must be filled before the projection below, because it sums
@@ -113,22 +112,21 @@ namespace Csbehere.Modules.PodkladyKeMzdam
 			// Activities flagged as always shown get a zero-time entry for every person who has
 			// none, so they still appear in each description.
 			var allActivities = aFuture.Where(a => a.presencemode.IsAlways()).ToList();
-			foreach (var all1 in all)
+			foreach (var row in all)
 			{
-				all1.activitysums.AddRange(allActivities.Where(a => !all1.activitysums.Any(acts => acts.activity == a)).Select(ra => new activityandtime { activity = ra, presences = new List<onepresence>(), ts=TimeSpan.Zero }));
+				row.activitysums.AddRange(allActivities.Where(a => !row.activitysums.Any(acts => acts.activity == a)).Select(ra => new activityandtime { activity = ra, presences = new List<onepresence>(), ts=TimeSpan.Zero }));
 			}
 
 			// Shift counts and hours are keyed by persondutyid; a person without a duty id or
 			// without shifts gets zero for both.
-			var shifts = personshifts.SelectMany((IGrouping<int, computepersonshifts_Result> p) => p).GroupBy(ps=>ps.persondutyid).ToDictionary(g=>g.Key,g=>new {shiftcnt = g.Count(), shifthours = (double)g.Sum(s => s.hours) });
+			var shifts = computer.personshifts.SelectMany(p => p).GroupBy(ps=>ps.persondutyid).ToDictionary(g=>g.Key,g=>new {shiftcnt = g.Count(), shifthours = (double)g.Sum(s => s.hours) });
 
 			var wpm = all.Select(s => new
 			{
 				s,
 				sh = s.persondutyid.HasValue && shifts.ContainsKey(s.persondutyid.Value) ? shifts[s.persondutyid.Value] : new { shiftcnt = 0, shifthours = 0d }
 			}).OrderBy(a => a.s.reportingtype).ThenBy(a => a.s.person.lastname).ThenBy(a => a.s.person.firstname).Select(a =>
-			{
-				var r = new reportitem()
+				new reportitem()
 				{
 					personname = a.s.person.lastname + " " + a.s.person.firstname,
 					activityname = a.s.reportingtype == ReportingType.Days && a.s.dayhours.HasValue
@@ -138,9 +136,7 @@ namespace Csbehere.Modules.PodkladyKeMzdam
 							: a.s.reportingtype == ReportingType.FixedWage && a.s.fixedwage.HasValue
 								? activityandtime.GetDescriptionFor_FixedWage((double)a.s.fixedwage.Value, a.s.mealtickets)
 								: activityandtime.GetDescriptionFor_Hours(a.s.activitysums, a.sh.shifthours, a.s.mealtickets)
-				};
-				return r;
-			}).ToList();
+				}).ToList();
 
 
 			var unauthorized = all.Where(p => p.unauthorized.Any()).ToList();

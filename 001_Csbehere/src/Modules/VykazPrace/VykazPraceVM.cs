@@ -116,7 +116,6 @@ namespace Csbehere.Modules.VykazPrace
                             _duties = d.personduties.Where(pd => pd.personid == SelectedPersonId && pd.fromdate < enddate && (pd.todate == null || pd.todate >= DisplayDate))
                                 .Include(pd => pd.person)
                                 .Include(pd => pd.person.team)
-                                .Select(pd => pd)
                                 .ToList();
                         }
                     }
@@ -183,11 +182,8 @@ namespace Csbehere.Modules.VykazPrace
                     .Where(p => !p.to.HasValue || !p.from.HasValue || p.to.Value > p.from.Value)
                     .OrderBy(p => p.from);
 
-                Func<DateTime, datefromtoandactivity> createdtafa = day =>
-                    new datefromtoandactivity() { date = day.Date };
-
                 // One row per calendar day from the first to the last day of the month. Days with
-                // no entry get an empty row built by createdtafa, so the report has no gaps. An
+                // no entry get an empty row, so the report has no gaps. An
                 // entry with no start time counts to the day of its end.
                 var ftaafromatts = MilaLio.Utils.PresenceUtils.addmissingdays<onepresence, datefromtoandactivity>(
                     ftaa,
@@ -204,7 +200,7 @@ namespace Csbehere.Modules.VykazPrace
                         descr = fta.name,
                         mealtickets = fta.mealtickets.Value
                     },
-                    createdtafa);
+                    day => new datefromtoandactivity() { date = day.Date });
 
                 // The shift list is the working-time fund. Its count is the fund in days and its
                 // hour sum is the fund in hours, so it has to be filtered to this duty alone.
@@ -264,8 +260,8 @@ namespace Csbehere.Modules.VykazPrace
                     new ReportParameter("FondHodiny",FormatHoursAsHoursAndMinutes(shifts.Sum(s=>s.hours))),
                     new ReportParameter("team_label", (string)Application.Current.FindResource("Label_team")),
                     new ReportParameter("Stravenky", ftaafromatts.Sum(i => i.mealtickets).ToString()),
-                    new ReportParameter("ShowDays",( activitylengthmode == ActivityLengthMode.Days || d.csbehereglobals.Single().activitylengthmode == ActivityLengthMode.Show_Both).ToString()),
-                    new ReportParameter("ShowHours",( activitylengthmode == ActivityLengthMode.Hours ||  d.csbehereglobals.Single().activitylengthmode == ActivityLengthMode.Show_Both).ToString()),
+                    new ReportParameter("ShowDays",( activitylengthmode == ActivityLengthMode.Days || activitylengthmode == ActivityLengthMode.Show_Both).ToString()),
+                    new ReportParameter("ShowHours",( activitylengthmode == ActivityLengthMode.Hours ||  activitylengthmode == ActivityLengthMode.Show_Both).ToString()),
                     new ReportParameter("SaldoPredObdobim", prevsaldo == null ? null : Utils.Converters.MinutesHMConverter.ToString(prevsaldo.Value)),
                     new ReportParameter("Rozdil", Utils.Converters.MinutesHMConverter.ToString(rozdil)),
                     new ReportParameter("SaldoPredKorekci", koncovysaldo == null ? null : Utils.Converters.MinutesHMConverter.ToString(koncovysaldo.Value)),
@@ -368,19 +364,19 @@ namespace Csbehere.Modules.VykazPrace
                 {
                     SetupReportFor(rep, pds.persondutyid, out var authorizationsmissing);
 
-                    var m_streams = new List<Stream>();
-                    // EMF rendering calls the callback once per page, so each stream in m_streams
+                    var pagestreams = new List<Stream>();
+                    // EMF rendering calls the callback once per page, so each stream in pagestreams
                     // is one page in order.
                     rep.Render("Image", @"<DeviceInfo>
                             <OutputFormat>EMF</OutputFormat>
                     </DeviceInfo>", (name, fileNameExtension, encoding, mimeType, willSeek) =>
                     {
                         var stream = new MemoryStream();
-                        m_streams.Add(stream);
+                        pagestreams.Add(stream);
                         return stream;
                     }, out var warnings);
                     var metafiles = new Queue<Metafile>();
-                    foreach (var stream in m_streams)
+                    foreach (var stream in pagestreams)
                     {
                         // The stream is rewound because rendering leaves it positioned at its end.
                         stream.Position = 0;

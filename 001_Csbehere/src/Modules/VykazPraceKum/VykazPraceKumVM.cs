@@ -84,7 +84,6 @@ namespace Csbehere.Modules.VykazPraceKum
 						_duties = ctx.personduties
 							.Where(pd => pd.personid == SelectedPersonId && pd.fromdate < enddate && (pd.todate == null || pd.todate >= DisplayDate))
 							.Include(pd => pd.person).Include(pd => pd.person.team)
-							.Select(pd => pd)
 							.ToList();
 				}
 				return _duties;
@@ -174,7 +173,7 @@ namespace Csbehere.Modules.VykazPraceKum
 				// The employee's own id is excluded, so only other people appear as authorizers.
 				var authorizerids = allpresence.SelectMany(i => i.authorizedby).Distinct().Where(a => a != personDuty.personid).ToList();
 				var authorizerlist = from p in ctx.persons where authorizerids.Contains(p.personid) select new { firstname = p.firstname, lastname = p.lastname };
-				var authorizerNames = authorizerlist.AsEnumerable().Select(fl => (fl.firstname + " ").TrimStart(new char[] { }) + fl.lastname).ToList();
+				var authorizerNames = authorizerlist.AsEnumerable().Select(fl => (fl.firstname + " ").TrimStart() + fl.lastname).ToList();
 				rep.SetParameters(
 					new ReportParameter("OsCislo", personDuty.person.personalnr?.ToString()),
 					new ReportParameter("Jmeno", personDuty.person.firstnamelastname),
@@ -184,8 +183,8 @@ namespace Csbehere.Modules.VykazPraceKum
 					new ReportParameter("FondHodiny", FormatHoursAsHoursAndMinutes(workdaysinmonth.Sum(s => s.hours))),
 					new ReportParameter("team_label", (string)Application.Current.FindResource("Label_team")),
 					new ReportParameter("Stravenky", dayrecords.Sum(d => d.Stravenky).ToString()),
-					new ReportParameter("ShowDays", (activitylengthmode == ActivityLengthMode.Days || ctx.csbehereglobals.Single().activitylengthmode == ActivityLengthMode.Show_Both).ToString()),
-					new ReportParameter("ShowHours", (activitylengthmode == ActivityLengthMode.Hours || ctx.csbehereglobals.Single().activitylengthmode == ActivityLengthMode.Show_Both).ToString()),
+					new ReportParameter("ShowDays", (activitylengthmode == ActivityLengthMode.Days || activitylengthmode == ActivityLengthMode.Show_Both).ToString()),
+					new ReportParameter("ShowHours", (activitylengthmode == ActivityLengthMode.Hours || activitylengthmode == ActivityLengthMode.Show_Both).ToString()),
 					new ReportParameter("SaldoPredObdobim", monthstartminutes == null ? null : MinutesHMConverter.ToString(monthstartminutes.Value)),
 					new ReportParameter("Rozdil", MinutesHMConverter.ToString(diffs)),
 					new ReportParameter("SaldoPredKorekci", startplusdiffs == null ? null : MinutesHMConverter.ToString(startplusdiffs.Value)),
@@ -277,7 +276,7 @@ namespace Csbehere.Modules.VykazPraceKum
 					List<onepresence> authorizationsmissing;
 					SetupReportFor(rep, item.persondutyid, out authorizationsmissing);
 
-					List<Stream> m_streams = new List<Stream>();
+					List<Stream> pagestreams = new List<Stream>();
 					Warning[] warnings;
 					// Renders every page as EMF into memory streams in order. Each stream is then
 					// turned into a metafile, and the PrintPage handler dequeues one per page.
@@ -286,13 +285,13 @@ namespace Csbehere.Modules.VykazPraceKum
                     </DeviceInfo>", (name, fileNameExtension, encoding, mimeType, willSeek) =>
 						{
 							var stream = new MemoryStream();
-							m_streams.Add(stream);
+							pagestreams.Add(stream);
 							return stream;
 						}, out warnings);
 					var metafiles = new Queue<Metafile>();
 					// Position must be reset to 0 before the stream is read, because rendering
 					// leaves it at the end.
-					foreach (var stream in m_streams) { stream.Position = 0; metafiles.Enqueue(new Metafile(stream)); stream.Close(); }
+					foreach (var stream in pagestreams) { stream.Position = 0; metafiles.Enqueue(new Metafile(stream)); stream.Close(); }
 					using var pd = new PrintDocument();
 					pd.PrinterSettings = printDialog.PrinterSettings;
 					pd.DocumentName = Csbehere.Properties.Labels.VykazPrace + " " + item.person.firstnamelastname + " - " + item.name;

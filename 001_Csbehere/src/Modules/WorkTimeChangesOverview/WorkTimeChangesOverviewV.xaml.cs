@@ -106,7 +106,7 @@ namespace Csbehere.Modules.WorkTimeChangesOverview
                 ChangablePersons = new HashSet<int>(_ctx.persons.Select(p => p.personid));
             // IsTableEmpty follows the filtered view rather than Items, so "authorize all" is
             // disabled when the filter hides every row.
-            System.Windows.Data.CollectionViewSource.GetDefaultView(Items).CollectionChanged += (object s, NotifyCollectionChangedEventArgs e) => IsTableEmpty = System.Windows.Data.CollectionViewSource.GetDefaultView(Items).IsEmpty;
+            System.Windows.Data.CollectionViewSource.GetDefaultView(Items).CollectionChanged += (s, e) => IsTableEmpty = System.Windows.Data.CollectionViewSource.GetDefaultView(Items).IsEmpty;
         }
 
         private bool _isTableEmpty;
@@ -164,7 +164,7 @@ namespace Csbehere.Modules.WorkTimeChangesOverview
 
         public void Dispose()
         {
-            ((IDisposable)_ctx).Dispose();
+            _ctx.Dispose();
         }
 
         protected override void CreateContextButtons(List<ButtonData> list)
