@@ -222,7 +222,7 @@ namespace ImportExportLib.Stravne
                     p.ForceTeam = p.Discarded;
                     p.UpdateOnly = p.Discarded;
                 }
-            };
+            }
             var log = Import.ImportPeopleSequentially(stravne,
                 new Import.ImportOptions(),
                 Import.MissingCourseHandlingStrategy.create,

@@ -145,7 +145,7 @@ namespace ImportExportLib.Stravne
                         // name is a key.
                         p.TeamId = teamsByName[p.TeamName].teamid;
                     }
-                };
+                }
                 var log = Import.ImportPeopleSequentially(stravne,
                     new Import.ImportOptions { ImportChip = stravnectx.DoImportKeys },
                     Import.MissingCourseHandlingStrategy.create,

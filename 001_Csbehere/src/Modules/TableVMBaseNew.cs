@@ -119,7 +119,7 @@ namespace Csbehere.Modules
                     if (!TryOpenDetailForEdit(SelectedItemsTyped.Single()))
                         MessageBox.Show(Properties.Labels.PrvekNenalezen);
                 },
-                () => CanEditSelected); ;
+                () => CanEditSelected);
 
             DataGridRowDoubleClickCommand =
                 new RelayCommand<ItemClass>(i =>
