@@ -249,12 +249,13 @@ namespace Csbehere.Modules.Controllers {
 		/// Each range defaults to the span from one month back through today, inclusive.
 		/// </summary>
 		public ControllerVM() {
-			_displayResetsFrom = DateTime.Now.Date.AddMonths(-1);
-			_displayResetsTo = DateTime.Now.Date;
-			_displayFrom = DateTime.Now.Date.AddMonths(-1);
-			_displayTo = DateTime.Now.Date;
-			_displayLogsFrom = DateTime.Now.Date.AddMonths(-1);
-			_displayLogsTo = DateTime.Now.Date;
+			var today = DateTime.Today;
+			_displayResetsFrom = today.AddMonths(-1);
+			_displayResetsTo = today;
+			_displayFrom = today.AddMonths(-1);
+			_displayTo = today;
+			_displayLogsFrom = today.AddMonths(-1);
+			_displayLogsTo = today;
 		}
 		public IEnumerable<controllerwakeup> DeviceResets {
 			get {
